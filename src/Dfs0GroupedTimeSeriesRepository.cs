@@ -16,9 +16,9 @@ namespace LANNOLOR.Services.Provider.MIKE
             if (rootFolder == null) throw new ArgumentNullException("rootFolder");
             if (!Directory.Exists(rootFolder))
                 throw new ArgumentException(string.Format("Folder '{0}' does not exist", rootFolder));
-            // The trailing backslash makes the root act as a folder for Uri.MakeRelativeUri and
+            // The trailing separator makes the root act as a folder for Uri.MakeRelativeUri and
             // for the prefix test in CombineWithRoot.
-            _rootFolder = rootFolder.EndsWith("\\") ? rootFolder : rootFolder + "\\";
+            _rootFolder = rootFolder.EndsWith(Path.DirectorySeparatorChar) ? rootFolder : rootFolder + Path.DirectorySeparatorChar;
         }
 
         private string CombineWithRoot(string relativePath)

@@ -142,8 +142,8 @@ namespace LANNOLOR.Services.Provider.MIKE
             }
             else
             {
-                // Folder paths always end with a backslash.
-                Path = path.EndsWith("\\") ? path : path + "\\";
+                // Folder paths always end with a directory separator.
+                Path = path.EndsWith(System.IO.Path.DirectorySeparatorChar) ? path : path + System.IO.Path.DirectorySeparatorChar;
                 IsFile = false;
                 FileExtension = ext;
             }

@@ -136,8 +136,7 @@ namespace LANNOLOR.Services.Provider.MIKE
 
         public override IEnumerable<Item<string>> Items
         {
-            // Stays null here because _items is never assigned in this class.
-            get { return _items; }
+            get { return _items ?? (_items = ItemIds.Select(id => new Item<string>(id, id)).ToList()); }
         }
 
         public override bool ContainsDateTime(DateTime dateTime)

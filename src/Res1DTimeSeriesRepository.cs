@@ -341,7 +341,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                                 if (existingItem.IndexList[i] < gridpointIndex)
                                     dataItem.IndexList[i] = existingItem.IndexList[i];
                                 else if (existingItem.IndexList[i] > gridpointIndex)
-                                    dataItem.IndexList[i] = existingItem.IndexList[i - 1];
+                                    dataItem.IndexList[i] = existingItem.IndexList[i];
                                 else
                                     dataItem.IndexList[i] = gridpointIndex;
 

@@ -55,9 +55,6 @@ namespace LANNOLOR.Services.Provider.MIKE
         /// into one min/max entry.
         /// </summary>
         private readonly Dictionary<string, Res1DTimeSeriesRepository.StatisticsInfo> _resultDataStatistics = new Dictionary<string, Res1DTimeSeriesRepository.StatisticsInfo>();
-        /// <summary>
-        /// Never assigned in the shown code, so Items returns null.
-        /// </summary>
         private IEnumerable<Item<string>> _items;
 
         /// <summary>
@@ -238,7 +235,7 @@ namespace LANNOLOR.Services.Provider.MIKE
         /// </summary>
         public override IEnumerable<Item<string>> Items
         {
-            get { return _items; }
+            get { return _items ?? (_items = ItemIds.Select(id => new Item<string>(id, id)).ToList()); }
         }
 
         #endregion
