@@ -1,6 +1,6 @@
 // Example host: does the part of the host framework that creates a provider class from its connection string,
 // calls one member and prints the result.
-// Usage: example <Class> <connection string> [--parameters "k=v;k=v"] [--png out.png] <Member> [arguments...]
+// Usage: example <Class> <connection string> [--parameters "k=v;k=v"] [--set Property=value] [--png out.png] <Member> [arguments...]
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,9 +26,10 @@ public static class Program
         var rest = new List<string>(args);
         var parameters = Parameters.Parse(TakeOption(rest, "--parameters"));
         _png = TakeOption(rest, "--png");
+        var set = TakeOption(rest, "--set")?.Split('=', 2);
         if (rest.Count < 3)
         {
-            Console.Error.WriteLine("usage: example <Class> <connection string> [--parameters \"k=v;..\"] [--png file] <Member> [arguments...]");
+            Console.Error.WriteLine("usage: example <Class> <connection string> [--parameters \"k=v;..\"] [--set Property=value] [--png file] <Member> [arguments...]");
             return 2;
         }
         try
@@ -37,6 +38,11 @@ public static class Program
             var instance = typeof(IMapSource).IsAssignableFrom(type)
                 ? Activator.CreateInstance(type, rest[1], parameters)
                 : Activator.CreateInstance(type, rest[1]);
+            if (set != null)
+            {
+                var property = type.GetProperty(set[0]);
+                property.SetValue(instance, Convert(set[1], property.PropertyType));
+            }
             Print(Call(instance, rest[2], rest.Skip(3).ToArray()), "");
             return 0;
         }
@@ -126,16 +132,18 @@ public static class Program
         return data;
     }
 
-    /// <summary>"id|time=value,..." or "id|dfs0:file;item" (data, quantity, unit, type and metadata of that dfs0 item).</summary>
+    /// <summary>"id|time=value,..." or "id|dfs0:file;item" (data, quantity, unit, type and metadata of that dfs0 item);
+    /// the series is named after the id's last ';' part.</summary>
     private static TimeSeries<string, double> ToSeries(string text)
     {
         var at = text.IndexOf('|');
         var id = text.Substring(0, at);
         var source = text.Substring(at + 1);
-        if (!source.StartsWith("dfs0:")) return new TimeSeries<string, double>(id, id, null, ToData(source));
+        var name = id.Substring(id.LastIndexOf(';') + 1);
+        if (!source.StartsWith("dfs0:")) return new TimeSeries<string, double>(id, name, null, ToData(source));
         var sep = source.LastIndexOf(';');
         var dfs0 = new Dfs0TimeSeriesRepository(source.Substring(5, sep - 5)).Get(source.Substring(sep + 1)).Single();
-        var series = new TimeSeries<string, double>(id, id, null, dfs0.Data)
+        var series = new TimeSeries<string, double>(id, name, null, dfs0.Data)
         {
             Quantity = dfs0.Quantity, Unit = dfs0.Unit, DataType = dfs0.DataType
         };

@@ -80,20 +80,6 @@ namespace LANNOLOR.Services.TimeSeries
         {
             foreach (var timeSeries in timeSeriesList) Update(timeSeries);
         }
-
-        /// <summary>Writes the given values into the stored series at the times it already has (other times are skipped), then Update.</summary>
-        public override void SetValues(TId id, ITimeSeriesData<TValue> data)
-        {
-            var stored = Get(id);
-            if (!stored.HasValue) throw new ArgumentException(string.Format("Time series '{0}' does not exist.", id), "id");
-            var timeSeries = stored.Single();
-            for (var i = 0; i < data.DateTimes.Count; i++)
-            {
-                var index = timeSeries.Data.DateTimes.IndexOf(data.DateTimes[i]);
-                if (index != -1) timeSeries.Data.Values[index] = data.Values[i];
-            }
-            Update(timeSeries);
-        }
     }
 
     /// <summary>Series grouped in folders: the group is a path relative to the repository root.</summary>

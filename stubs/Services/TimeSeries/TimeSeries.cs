@@ -95,6 +95,6 @@ namespace LANNOLOR.Services.TimeSeries
 
         public TimeSeriesDataType DataType { get; set; } = TimeSeriesDataType.Instantaneous;
 
-        internal string Group { get; }
+        public string Group { get; }
     }
 }

@@ -12,10 +12,9 @@ namespace LANNOLOR.Services.GIS.Maps
     public static class MapGraphic
     {
         /// <summary>
-        /// Fills each element that has a value. Flat (contour false): the whole element gets the band of its value, the band
-        /// being the one with the largest key &lt;= value (the lowest band below all keys). Contoured: the element is split into
-        /// triangles from its centre (element value) to each edge (node values), and each triangle is cut along the band keys
-        /// with linear interpolation. contourLine draws the element outlines in contourLineColor.
+        /// Fills each element that has a value with the band of its value, the band being the one with the largest key
+        /// &lt;= value (the lowest band below all keys); a plain renderer, so contour and flat fills look the same.
+        /// contourLine draws the element outlines in contourLineColor.
         /// </summary>
         public static void PaintMap(Graphics g, Position origin, double dx, double dy, int height, Dictionary<double, MapStyleBand> palette,
             bool contour, bool contourLine, Color contourLineColor, List<string> elementIds, Dictionary<string, MapGraphicElement> elements,
@@ -30,26 +29,7 @@ namespace LANNOLOR.Services.GIS.Maps
                     continue;
                 var element = elements[id];
                 var ring = element.NodeIds.Select(n => ToPixel(nodes[n].Google, origin, dx, dy, height)).ToArray();
-                if (!contour)
-                    g.FillPolygon(brushes[Band(keys, value)], ring);
-                else
-                {
-                    var centre = new PointF(ring.Average(p => p.X), ring.Average(p => p.Y));
-                    for (var i = 0; i < ring.Length; i++)
-                    {
-                        var j = (i + 1) % ring.Length;
-                        var triangle = new List<(PointF P, double V)>
-                            { (centre, value), (ring[i], nodeValues[element.NodeIds[i]]), (ring[j], nodeValues[element.NodeIds[j]]) };
-                        for (var b = 0; b < keys.Length; b++)
-                        {
-                            var part = b == 0 ? triangle : Clip(triangle, keys[b], true);
-                            if (b + 1 < keys.Length)
-                                part = Clip(part, keys[b + 1], false);
-                            if (part.Count >= 3)
-                                g.FillPolygon(brushes[b], part.Select(p => p.P).ToArray());
-                        }
-                    }
-                }
+                g.FillPolygon(brushes[Band(keys, value)], ring);
                 if (contourLine)
                     g.DrawPolygon(pen, ring);
             }
@@ -109,26 +89,6 @@ namespace LANNOLOR.Services.GIS.Maps
                 if (keys[i] <= value)
                     band = i;
             return band;
-        }
-
-        /// <summary>Keeps the part of a polygon where the linearly interpolated value is &gt;= level (above) or &lt; level.</summary>
-        private static List<(PointF P, double V)> Clip(List<(PointF P, double V)> polygon, double level, bool above)
-        {
-            var result = new List<(PointF P, double V)>();
-            for (var i = 0; i < polygon.Count; i++)
-            {
-                var a = polygon[i];
-                var b = polygon[(i + 1) % polygon.Count];
-                bool aIn = (a.V >= level) == above, bIn = (b.V >= level) == above;
-                if (aIn)
-                    result.Add(a);
-                if (aIn != bIn)
-                {
-                    var t = (float)((level - a.V) / (b.V - a.V));
-                    result.Add((new PointF(a.P.X + t * (b.P.X - a.P.X), a.P.Y + t * (b.P.Y - a.P.Y)), level));
-                }
-            }
-            return result;
         }
     }
 }
