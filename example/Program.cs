@@ -190,6 +190,8 @@ public static class Program
         Console.WriteLine(indent + type.Name.Split('`')[0]);
         foreach (var p in type.GetProperties().Where(p => p.GetIndexParameters().Length == 0))
             PrintNamed(p.Name, p.GetValue(value), indent + "  ");
+        foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
+            PrintNamed(f.Name, f.GetValue(value), indent + "  ");
     }
 
     private static void PrintNamed(string name, object value, string indent)
