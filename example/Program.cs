@@ -160,6 +160,9 @@ public static class Program
         }
         switch (value)
         {
+            case Position position:
+                Console.WriteLine(indent + Text(position.X) + " " + Text(position.Y) + " " + Text(position.Z));
+                return;
             case Bitmap bitmap:
                 SavePng(bitmap);
                 return;
@@ -188,7 +191,7 @@ public static class Program
             return;
         }
         Console.WriteLine(indent + type.Name.Split('`')[0]);
-        foreach (var p in type.GetProperties().Where(p => p.GetIndexParameters().Length == 0))
+        foreach (var p in type.GetProperties().Where(p => p.GetIndexParameters().Length == 0).DistinctBy(p => p.Name))
             PrintNamed(p.Name, p.GetValue(value), indent + "  ");
         foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
             PrintNamed(f.Name, f.GetValue(value), indent + "  ");
