@@ -6,7 +6,6 @@ namespace LANNOLOR.Mike1D.Generic
 {
     public enum TimeValueType
     {
-        Undefined,
         Instantaneous,
         Accumulated,
         StepAccumulated,
@@ -84,10 +83,7 @@ namespace LANNOLOR.Mike1D.Generic
     {
         public Diagnostics(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; }
     }
 
     /// <summary>

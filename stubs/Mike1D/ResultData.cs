@@ -396,9 +396,9 @@ namespace LANNOLOR.Mike1D.ResultDataAccess
             {
                 file.Catchments.Add(new CatchmentDto
                 {
-                    Id = c.Id, Area = c.Area, Geometry = c.Shape?.ElmtGeometry ?? ElementGeometry.Undefined,
+                    Id = c.Id, Area = c.Area, Geometry = c.Shape.ElmtGeometry,
                     Center = c.CenterPoint == null ? null : new[] { c.CenterPoint.X, c.CenterPoint.Y, c.CenterPoint.Z },
-                    Shape = (c.Shape ?? new ElementDefinitions()).Select(e => e.Vertices.Select(v => new[] { v.X, v.Y, v.Z }).ToList()).ToList(),
+                    Shape = c.Shape.Select(e => e.Vertices.Select(v => new[] { v.X, v.Y, v.Z }).ToList()).ToList(),
                     Items = WriteItems(c.DataItems, rd.TimesList.Count),
                 });
             }

@@ -8,7 +8,7 @@ namespace LANNOLOR.Generic.MikeZero.DFS
 {
     public enum TimeAxisType { TimeEquidistant = 1, TimeNonEquidistant = 2, CalendarEquidistant = 3, CalendarNonEquidistant = 4 }
 
-    public enum StatType { None = 0, Regular = 1, Large = 2 }
+    public enum StatType { None = 0, Regular = 1 }
 
     // Values agree with the host's TimeSeriesDataType.Value.
     public enum DataValueType { Instantaneous = 0, Accumulated = 1, StepAccumulated = 2, MeanStepBackward = 3, MeanStepForward = 4 }
@@ -42,7 +42,6 @@ namespace LANNOLOR.Generic.MikeZero.DFS
     public interface IDfsTemporalAxis
     {
         TimeAxisType TimeAxisType { get; }
-        eumUnit TimeUnit { get; }
         int NumberOfTimeSteps { get; }
     }
 

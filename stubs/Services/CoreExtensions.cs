@@ -10,10 +10,10 @@ namespace LANNOLOR.Services
     {
         private static readonly string[] _webMercatorCodes = { "3857", "900913", "3785", "102100", "102113" };
 
-        /// <summary>Splits on the separator, trims the parts and drops empty ones; null or "" gives an empty array.</summary>
+        /// <summary>Splits on the separator, trims the parts and drops empty ones; "" gives an empty array.</summary>
         public static string[] Dissemble(this string s, char separator)
         {
-            return (s ?? "").Split(separator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return s.Split(separator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         }
 
         /// <summary>True for a Web Mercator CRS such as "EPSG:3857", "EPSG:900913" or "urn:ogc:def:crs:EPSG::3857".</summary>

@@ -145,7 +145,7 @@ namespace LANNOLOR.Services.GIS
         {
             Id = id;
             Name = name;
-            Group = group ?? "";
+            Group = group;
             Features = new List<Feature>(features);
         }
 

@@ -13,15 +13,11 @@ namespace LANNOLOR.Services.Rasters
     {
         protected BaseRaster(DateTime dateTime, string name, IList<float> values)
         {
-            DateTime = dateTime;
-            Name = name;
             Values = values;
             MinValue = values.Count == 0 ? 0 : values.Min();
             MaxValue = values.Count == 0 ? 0 : values.Max();
         }
 
-        public DateTime DateTime { get; }
-        public string Name { get; }
         protected IList<float> Values { get; }
         public double MinValue { get; }
         public double MaxValue { get; }
