@@ -366,9 +366,9 @@ namespace LANNOLOR.Services.Provider.MIKE
                 double latMin = double.MaxValue;
                 double lonMax = double.MinValue;
                 double latMax = double.MinValue;
-                for (int i = 0; i < ((IDfsAxisEqD1)this._spatialAxis).XCount; i++)
+                for (int i = 0; i <= ((IDfsAxisEqD1)this._spatialAxis).XCount; i++)
                 {
-                    for (int j = 0; j < this._spatialAxis.YCount; j++)
+                    for (int j = 0; j <= this._spatialAxis.YCount; j++)
                     {
                         double lon = 0;
                         double lat = 0;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using LANNOLOR.Generic.MikeZero.DFS;
 using LANNOLOR.Generic.MikeZero.DFS.dfs123;
+using LANNOLOR.Projections;
 using LANNOLOR.Services.Rasters;
 using LANNOLOR.Services.TimeSteps;
 
@@ -106,11 +107,11 @@ namespace LANNOLOR.Services.Provider.MIKE
             var info = dfs.ItemInfo[itemsId.IndexOf(itemId)];
             var time = (IDfsAxisEqD2)dfs.SpatialAxis;
             // The raster corners come from the projection origin, not the axis X0 and Y0 used in
-            // Items. With 100 cells of 0.5 from longitude 10, x1 is 60 and the centre 35.
+            // Items; the far corner is the grid's extent turned into longitude/latitude.
             var x0 = dfs.FileInfo.Projection.Longitude;
             var y0 = dfs.FileInfo.Projection.Latitude;
-            var x1 = x0 + (time.XCount * time.Dx);
-            var y1 = y0 + (time.YCount * time.Dy);
+            new Cartography(dfs.FileInfo.Projection.WKTString, x0, y0, dfs.FileInfo.Projection.Orientation, true)
+                .Xy2Geo(time.XCount * time.Dx, time.YCount * time.Dy, out double x1, out double y1);
             var raster = new Raster(dateTime, info.Name, normal)
             {
                 GeoCenter = new PointF((float)(x0 + ((x1 - x0) / 2)), (float)(y0 + ((y1 - y0) / 2))),
@@ -174,9 +175,8 @@ namespace LANNOLOR.Services.Provider.MIKE
         public override Bitmap ToBitmap()
         {
             // The colour scale runs from this raster's own minimum to maximum, so colours are not
-            // comparable across time steps. If both are equal the dictionary add throws on a
-            // duplicate key.
-            var gradientDictionary = new SortedDictionary<double, Color> { { MinValue, Color.LightSkyBlue }, { MaxValue, Color.DarkBlue } };
+            // comparable across time steps. If both are equal the raster is drawn in one colour.
+            var gradientDictionary = new SortedDictionary<double, Color> { [MinValue] = Color.LightSkyBlue, [MaxValue] = Color.DarkBlue };
             var gradient = new ColorGradient(gradientDictionary);
             return base.ToBitmap(gradient);
         }

@@ -82,6 +82,25 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal(Color.LightSkyBlue.ToArgb(), bitmap.GetPixel(2, 0).ToArgb());
         }
 
+        [Fact]
+        public void TimeStepServer_UniformStepIsDrawnInOneColour()
+        {
+            using var bitmap = ((Raster)new Dfs2TimeStepServer(File2).Get("u", T1).Single()).ToBitmap(); // all 0
+            Assert.Single(Enumerable.Range(0, 6).Select(i => bitmap.GetPixel(i % 3, i / 3).ToArgb()).Distinct());
+        }
+
+        // utm.dfs2: UTM-32, origin 9E 56N, 3 x 2 cells of 500 m: the far corner is 1500 m east, 1000 m north.
+        [Fact]
+        public void TimeStepServer_ProjectedGridCornersAreGeographic()
+        {
+            var raster = (Raster)new Dfs2TimeStepServer(Path.Combine(AppContext.BaseDirectory, "Data", "dfs2", "utm.dfs2")).Get("depth", T0).Single();
+            Assert.Equal(9.0, raster.Metadata["x0"]);
+            Assert.Equal(9.024, (double)raster.Metadata["x1"], 3);
+            Assert.Equal(56.009, (double)raster.Metadata["y1"], 3);
+            Assert.Equal(9.012, raster.GeoCenter.X, 3);
+            Assert.Equal(56.0045, raster.GeoCenter.Y, 3);
+        }
+
         [Theory]
         [InlineData("depth", "2020-01-01T01:00:00")]
         [InlineData("nope", "2020-01-01T00:00:00")]
@@ -101,6 +120,8 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal("LONG/LAT", info.Wkt);
             Assert.Equal(10, info.BoundingBox.Xmin);
             Assert.Equal(55, info.BoundingBox.Ymin);
+            Assert.Equal(13, info.BoundingBox.Xmax);
+            Assert.Equal(57, info.BoundingBox.Ymax);
 
             using var map = source.GetMap(MapStyle.Parse(Palette), "EPSG:4326", new BoundingBox(10, 55, 13, 57), 300, 200,
                 Parameters.Parse("item=1;timestamp=" + time));
@@ -114,6 +135,14 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             using var map = new Dfs2MapSource(File2, new Parameters()).GetMap(MapStyle.Parse(Palette), "EPSG:4326",
                 new BoundingBox(0, 0, 1, 1), 20, 20, Parameters.Parse("item=1"));
             Assert.All(Enumerable.Range(0, 400), i => Assert.Equal(None, map.GetPixel(i % 20, i / 20).ToArgb()));
+        }
+
+        [Fact]
+        public void MapSource_BoxOnTheLastColumnIsDrawn()
+        {
+            using var map = new Dfs2MapSource(File2, new Parameters()).GetMap(MapStyle.Parse(Palette), "EPSG:4326",
+                new BoundingBox(12.2, 55, 13, 57), 20, 20, Parameters.Parse("item=1;timestamp=2020-01-01T00:00:00"));
+            Assert.Equal(Red, map.GetPixel(10, 15).ToArgb()); // cell (2,0) = 2
         }
 
         // Cell (0,0) flows east, so its arrow runs right of the centre (50, 150); cell (1,0) flows north only with u/v.
