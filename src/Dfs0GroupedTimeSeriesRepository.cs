@@ -101,9 +101,9 @@ namespace LANNOLOR.Services.Provider.MIKE
                 var dfs0 = new Dfs0TimeSeriesRepository(dfs0File);
                 foreach (var ts in dfs0.GetAll())
                 {
-                    // MakeRelativeUri yields forward slashes and URI escaping, e.g. a space
-                    // becomes "%20", so this path part may differ from the on-disk name.
-                    var id = new Dfs0GroupedTimeSeriesId(relativeToRootFolder.ToString(), ts.Id);
+                    // MakeRelativeUri yields forward slashes and URI escaping; the escaping is
+                    // undone so this path part holds the on-disk name, e.g. a space.
+                    var id = new Dfs0GroupedTimeSeriesId(Uri.UnescapeDataString(relativeToRootFolder.ToString()), ts.Id);
                     var newTimeseries = new TimeSeries<string, double>(id.ToString(), id.Name, id.Group);
                     var tsId = id.ObjId;
                     newTimeseries.SetMetadata(dfs0File, tsId);

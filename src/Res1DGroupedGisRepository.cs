@@ -241,12 +241,12 @@ namespace LANNOLOR.Services.Provider.MIKE
 
             foreach (var filePath in resultPath)
             {
-                // MakeRelativeUri gives a URI-escaped, forward-slash path; for root "C:\r\" and
+                // MakeRelativeUri gives a forward-slash path, un-escaped here; for root "C:\r\" and
                 // file "C:\r\a\b.res1d" it yields "a/b.res1d", which becomes the group.
                 var rootUri = new Uri(_rootFolder);
                 var fileUri = new Uri(filePath.FullFilePath);
                 var relativePath = rootUri.MakeRelativeUri(fileUri);
-                var relativeFilePath = relativePath.ToString();
+                var relativeFilePath = Uri.UnescapeDataString(relativePath.ToString());
                 //in case the filepath is empty, then the group is the just the filename.
                 if (string.IsNullOrEmpty(relativeFilePath))
                     relativeFilePath = filePath.FileName;

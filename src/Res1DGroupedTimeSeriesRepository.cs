@@ -397,9 +397,8 @@ namespace LANNOLOR.Services.Provider.MIKE
                 var rootFolder = new Uri(_rootFolder);
                 var element = new Uri(file.FullFilePath);
                 var relPath = rootFolder.MakeRelativeUri(element);
-                // The URI form uses forward slashes and escapes characters such as spaces, e.g.
-                // "%20".
-                var folderName = relPath.ToString();
+                // The URI form uses forward slashes; its escaping (a space as "%20") is undone.
+                var folderName = Uri.UnescapeDataString(relPath.ToString());
 
                 if (string.IsNullOrEmpty(folderName))
                     folderName = file.FileName;

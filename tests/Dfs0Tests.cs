@@ -148,6 +148,13 @@ public class Dfs0Tests : IDisposable
         Check(repo.GetValues("nonequidistant.dfs0;Flow"), NonEq, 10, 20, 12.5);
         repo.SetValues("sub/gauge.dfs0;Level", Data((Gauge[1], 9.5)));
         Check(repo.GetValues("sub/gauge.dfs0;Level"), Gauge, 7, 9.5);
+
+        Directory.CreateDirectory(F("old mill"));
+        File.Copy(F("sub/gauge.dfs0"), F("old mill/my gauge.dfs0"));
+        var spaced = Assert.Single(repo.GetByGroup("old mill"));
+        Assert.Equal(("old mill/my gauge.dfs0;Level", "old mill"), (spaced.Id, spaced.Group));
+        Assert.Contains(spaced.Id, repo.GetFullNames());
+        Check(repo.GetValues(spaced.Id), Gauge, 7, 9.5);
     }
 
     [Fact]

@@ -134,6 +134,12 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.False(repo.Contains("b/none.res1d;Node"));
             Assert.True(repo.ContainsGroup("a"));
             Assert.False(repo.ContainsGroup("c"));
+
+            var spaced = new Res1DGroupedGisRepository(Res1DData.SpacedRoot());
+            var id = spaced.GetFullNames().Single();
+            Assert.Equal("old mill/my net.res1d;Node", id);
+            Assert.Equal("N1", spaced.Get(id, true).Single().Features.Single().AttributeValues["ID"]);
+            Assert.True(spaced.Contains(id));
         }
 
         [Fact]

@@ -34,6 +34,13 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.False(repo.Contains(Y.Replace("b/", "a/")));
             Assert.True(repo.ContainsGroup("b"));
             Assert.False(repo.ContainsGroup("c"));
+
+            var spaced = new Res1DGroupedTimeSeriesRepository(Res1DData.SpacedRoot());
+            var id = spaced.GetFullNames().Single();
+            Assert.Equal("old mill/" + X.Replace("a/x", "my net"), id);
+            Assert.Equal("old mill", spaced.GetAll().Single().Group);
+            Res1DData.AssertValues(spaced.GetValues(id).Single(), 2, 3);
+            Assert.True(spaced.Contains(id));
         }
 
         [Fact]

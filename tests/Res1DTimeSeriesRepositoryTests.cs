@@ -27,6 +27,15 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             return file;
         }
 
+        /// <summary>A temp root folder holding a copy of root/a/x.res1d as "old mill/my net.res1d".</summary>
+        public static string SpacedRoot()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "res1dtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "old mill"));
+            File.Copy(Path.Combine(Root, "a", "x.res1d"), Path.Combine(dir, "old mill", "my net.res1d"));
+            return dir;
+        }
+
         public static void AssertValues(ITimeSeriesData<double> data, params double[] expected)
         {
             Assert.Equal(expected.Length, data.Values.Count);
