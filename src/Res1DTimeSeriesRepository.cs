@@ -620,8 +620,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                     // Load new gridpoints
                     var newGridPoints = new List<LANNOLOR.Mike1D.Generic.Spatial.Geometry.ICoordinate>(dataItem.IndexList.Length - 1);
                     // Records the IndexList position of the removed chainage. If no grid point
-                    // matches within 0.01 this stays -1, and every value then shifts down by one
-                    // position.
+                    // matches within 0.01 this stays -1, and nothing is removed.
                     var gridpointindexShift = -1;
                     for (int i = 0; i < dataItem.IndexList.Length; i++)
                     {
@@ -632,13 +631,17 @@ namespace LANNOLOR.Services.Provider.MIKE
                         else
                             newGridPoints.Add(gp.Coordinate());
                     }
+                    if (gridpointindexShift == -1)
+                    {
+                        return;
+                    }
 
                     // When the removed chainage was the only grid point in the item, the whole
                     // item is dropped instead of being rebuilt empty.
                     if (newGridPoints.Count == 0)
                     {
                         resultReachDataSet.DataItems.Remove(dataItem);
-                        return;
+                        break;
                     }
 
                     // Load new indexlist
@@ -775,15 +778,13 @@ namespace LANNOLOR.Services.Provider.MIKE
                                         // Grid points match within ±0.1 of the chainage, a wider
                                         // tolerance than the 0.01 used by Add and Remove.
                                         if ((gridpoint.Chainage < (timeSeriesId.Chainage + 0.1)) &&
-                                            (gridpoint.Chainage > (timeSeriesId.Chainage - 0.1)))
+                                            (gridpoint.Chainage > (timeSeriesId.Chainage - 0.1)) && Array.IndexOf(item.IndexList, i) >= 0)
                                         {
                                             // Update the time data in the dataitem.
                                             for (int h = 0; h < resultData.TimesList.Count; h++)
                                             {
-                                                // The element index is clamped to the last column,
-                                                // so an item with fewer columns than grid points
-                                                // writes into its final column.
-                                                item.TimeData.SetValue(h, Math.Min(i, item.TimeData.NumberOfElements - 1), (float) timeSeries.Data.Values[h]);
+                                                // The column of grid point i is its position in the item's IndexList.
+                                                item.TimeData.SetValue(h, Array.IndexOf(item.IndexList, i), (float) timeSeries.Data.Values[h]);
                                             }
                                             return;
                                         }
@@ -1367,8 +1368,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                 case Res1DNetElementType.Node:
                 {
                     var resultDataSet = _GetRes1DNodeDataSet(filePath, timeSeriesId.ObjId);
-                    // A missing node, reach or catchment gives a null data set and throws here
-                    // instead of returning false.
+                    if (resultDataSet == null) break;
                     elemName = resultDataSet.Id;
                     foreach (var item in resultDataSet.DataItems)
                     {
@@ -1397,6 +1397,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                 case Res1DNetElementType.Orifice:
                 {
                     var resultDataSet = _GetRes1DReachDataSet(filePath, timeSeriesId.Type, timeSeriesId.ObjId);
+                    if (resultDataSet == null) break;
                     elemName = resultDataSet.Name;
                     foreach (var item in resultDataSet.DataItems)
                     {
@@ -1431,6 +1432,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                 case Res1DNetElementType.Catchment:
                     {
                         var resultDataSet = _GetRes1DCatchmentDataSet(filePath, timeSeriesId.ObjId);
+                        if (resultDataSet == null) break;
                         elemName = resultDataSet.Id;
                         foreach (var item in resultDataSet.DataItems)
                         {
@@ -1531,8 +1533,17 @@ namespace LANNOLOR.Services.Provider.MIKE
                 // not from a minimum and maximum.
                 resultData.StartTime = newTimestepsList.ElementAt(0);
                 resultData.EndTime = newTimestepsList.ElementAt(newTimestepsList.Count - 1);
-                // Only times also present in newTimesteps are kept. New times that are not already
-                // in the file are not added.
+                // Only times also present in newTimesteps are kept, and every data item keeps the
+                // values of those steps. New times that are not already in the file are not added.
+                var keptSteps = Enumerable.Range(0, resultData.TimesList.Count).Where(s => newTimestepsList.Contains(resultData.TimesList[s])).ToList();
+                foreach (var item in resultData.GlobalData.DataItems.Concat(resultData.Nodes.SelectMany(n => n.DataItems))
+                             .Concat(resultData.Reaches.SelectMany(r => r.DataItems)).Concat(resultData.Catchments.SelectMany(c => c.DataItems)))
+                {
+                    var timeData = new TimeDataVectorTS(item.NumberOfElements);
+                    foreach (var step in keptSteps.Where(s => s < item.NumberOfTimeSteps))
+                        timeData.Add(Enumerable.Range(0, item.NumberOfElements).Select(e => item.GetValue(step, e)).ToArray());
+                    ((DataItem)item).TimeData = timeData;
+                }
                 foreach( var timestep in resultData.TimesList.Except(newTimestepsList).ToList())
                 {
                     resultData.TimesList.Remove(timestep);

@@ -58,6 +58,7 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.False(repo.Contains(outside));
             Assert.False(repo.GetValues(outside).HasValue);
             Assert.False(repo.Get(outside).HasValue);
+            Assert.False(repo.GetValues(X.Replace("N1", "N99")).HasValue);
             Assert.False(repo.ContainsGroup(".."));
             Assert.Throws<ArgumentException>(() => repo.GetByGroup(".."));
             Assert.Throws<ArgumentException>(() => repo.GetFullNames(Res1DData.Dir));

@@ -17,13 +17,13 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         public const string WlMH1 = "WaterLevel;eumIWaterLevel;eumUmeter;Node;MH1";
         public const string WlP1 = "WaterLevel;eumIWaterLevel;eumUmeter;Link;P1;";
 
-        /// <summary>A fresh copy of network.res1d in its own temp folder.</summary>
-        public static string Copy()
+        /// <summary>A fresh copy of network.res1d (or the named file in Dir) in its own temp folder.</summary>
+        public static string Copy(string source = "network.res1d")
         {
             var dir = Path.Combine(Path.GetTempPath(), "res1dtest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, "network.res1d");
-            File.Copy(Network, file);
+            File.Copy(Path.Combine(Dir, source), file);
             return file;
         }
 
@@ -99,6 +99,16 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Theory]
+        [InlineData("WaterLevel;eumIWaterLevel;eumUmeter;Node;N99")]
+        [InlineData("WaterLevel;eumIWaterLevel;eumUmeter;Link;P9;0")]
+        [InlineData("RunOff;eumIDischarge;eumUm3PerSec;Catchment;C9")]
+        public void UnknownElement_IsEmpty(string id)
+        {
+            Assert.False(Repo().GetValues(id).HasValue);
+            Assert.False(Repo().Get(id).HasValue);
+        }
+
+        [Theory]
         [InlineData("WaterLevel;eumIWaterLevel;eumUmeter;Link;P1")]   // link without chainage
         [InlineData("WaterLevel;eumIWaterLevel;eumUmeter;Node;")]     // empty element id
         [InlineData("WaterLevel;eumIBogus;eumUmeter;Node;MH1")]       // unknown item
@@ -111,7 +121,7 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Theory]
-        [InlineData(";-filter:Q(Discharge,eumIDischarge)", "Discharge;eumIDischarge;eumUm3PerSec;Link;P1;50|Discharge;eumIDischarge;eumUm3PerSec;Weir;W1;5")]
+        [InlineData(";-filter:Q(1, eumIWaterLevel)", Res1DData.WlMH1 + "|WaterLevel;eumIWaterLevel;eumUmeter;Node;B1|" + Res1DData.WlP1 + "0|" + Res1DData.WlP1 + "100")]
         [InlineData(";-filter:NID(MH1)", Res1DData.WlMH1)]
         [InlineData(";-filter:RID(W1)", "Discharge;eumIDischarge;eumUm3PerSec;Weir;W1;5")]
         [InlineData(";-filter:CID( C1 )", "RunOff;eumIDischarge;eumUm3PerSec;Catchment;C1")]
@@ -210,18 +220,38 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal("Update time series: Quantity WaterLevel not found on node OUT", ex.Message);
         }
 
+        // reach.res1d: R1 has grid points H, Q, H, Q, H at 0..200; water level at [0, 2, 4], discharge at [1, 3].
+        [Fact]
+        public void Update_WritesTheColumnOfTheGridPoint()
+        {
+            var file = Res1DData.Copy("reach.res1d");
+            const string wl = "WaterLevel;eumIWaterLevel;eumUmeter;Link;R1;";
+            new Res1DTimeSeriesRepository(file).Update(Res1DData.Series(wl + "100", 31, 32));
+            new Res1DTimeSeriesRepository(file).Update(Res1DData.Series("Discharge;eumIDischarge;eumUm3PerSec;Link;R1;150", 5, 6));
+
+            var repo = new Res1DTimeSeriesRepository(file);
+            Res1DData.AssertValues(repo.GetValues(wl + "100").Single(), 31, 32);
+            Res1DData.AssertValues(repo.GetValues(wl + "200").Single(), 12, 22);
+            Res1DData.AssertValues(repo.GetValues("Discharge;eumIDischarge;eumUm3PerSec;Link;R1;150").Single(), 5, 6);
+            var ex = Assert.Throws<NotImplementedException>(() => repo.Update(Res1DData.Series(wl + "50", 1, 2)));
+            Assert.Equal("Update time series: Quantity WaterLevel not found on link R1", ex.Message);
+        }
+
         [Fact]
         public void Remove_NodeAndReachSeries_ReadBack()
         {
             var file = Res1DData.Copy();
+            new Res1DTimeSeriesRepository(file).Remove(Res1DData.WlP1 + "50"); // a grid point the item lacks: nothing removed
             new Res1DTimeSeriesRepository(file).Remove(Res1DData.WlP1 + "0");
             new Res1DTimeSeriesRepository(file).Remove("RunOff;eumIDischarge;eumUm3PerSec;Catchment;C1");
+            new Res1DTimeSeriesRepository(file).Remove("Discharge;eumIDischarge;eumUm3PerSec;Weir;W1;5"); // the item's only grid point
 
             var repo = new Res1DTimeSeriesRepository(file);
             Assert.False(repo.Contains(Res1DData.WlP1 + "0"));
             Assert.False(repo.Contains("RunOff;eumIDischarge;eumUm3PerSec;Catchment;C1"));
+            Assert.False(repo.Contains("Discharge;eumIDischarge;eumUm3PerSec;Weir;W1;5"));
             Res1DData.AssertValues(repo.GetValues(Res1DData.WlP1 + "100").Single(), 7.0, 7.6, 7.4);
-            Assert.Equal(6, repo.GetIds().Count());
+            Assert.Equal(5, repo.GetIds().Count());
         }
 
         [Fact]
@@ -231,15 +261,19 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             var dir = Path.GetDirectoryName(file);
             new Res1DTimeSeriesRepository(file).Truncate(2, "short.res1d");
             new Res1DTimeSeriesRepository(file).Truncate(5, "none.res1d"); // more steps than the file has: nothing written
-            new Res1DTimeSeriesRepository(file).AlterTimesteps(new[] { Res1DData.T0, Res1DData.T1 }, "altered.res1d");
+            new Res1DTimeSeriesRepository(file).AlterTimesteps(new[] { Res1DData.T0, Res1DData.T2 }, "altered.res1d");
 
             Assert.False(File.Exists(Path.Combine(dir, "none.res1d")));
-            foreach (var name in new[] { "short.res1d", "altered.res1d" })
-            {
-                var data = new Res1DTimeSeriesRepository(Path.Combine(dir, name)).GetValues(Res1DData.WlP1 + "100").Single();
-                Assert.Equal(new[] { Res1DData.T0, Res1DData.T1 }, data.DateTimes);
-                Res1DData.AssertValues(data, 7.0, 7.6);
-            }
+            var data = new Res1DTimeSeriesRepository(Path.Combine(dir, "short.res1d")).GetValues(Res1DData.WlP1 + "100").Single();
+            Assert.Equal(new[] { Res1DData.T0, Res1DData.T1 }, data.DateTimes);
+            Res1DData.AssertValues(data, 7.0, 7.6);
+            // each kept time keeps its own values, in every kind of item
+            var altered = new Res1DTimeSeriesRepository(Path.Combine(dir, "altered.res1d"));
+            Assert.Equal(new[] { Res1DData.T0, Res1DData.T2 }, altered.GetValues(Res1DData.WlP1 + "100").Single().DateTimes);
+            Res1DData.AssertValues(altered.GetValues(Res1DData.WlP1 + "100").Single(), 7.0, 7.4);
+            Res1DData.AssertValues(altered.GetValues(Res1DData.WlMH1).Single(), 7.5, 7.9);
+            Res1DData.AssertValues(altered.GetValues("TotalRunoff;eumIDischarge;eumUm3PerSec;Global;TotalRunoff").Single(), 0, 2.5);
+            Res1DData.AssertValues(altered.GetValues("RunOff;eumIDischarge;eumUm3PerSec;Catchment;C1").Single(), 0, 0.02);
             Res1DData.AssertValues(new Res1DTimeSeriesRepository(file).GetValues(Res1DData.WlMH1).Single(), 7.5, 8.2, 7.9);
         }
     }

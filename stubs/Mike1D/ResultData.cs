@@ -114,12 +114,12 @@ namespace LANNOLOR.Mike1D.ResultDataAccess
         internal abstract bool Accepts(ItemTypeGroup group, string ownerId, IQuantity quantity);
     }
 
-    /// <summary>Accepts items whose quantity equals one in the list.</summary>
+    /// <summary>Accepts items whose quantity has the eum item of one in the list.</summary>
     public class DataItemFilterQuantity : DataItemFilter
     {
         public List<IQuantity> Quantities { get; } = new List<IQuantity>();
 
-        internal override bool Accepts(ItemTypeGroup group, string ownerId, IQuantity quantity) => Quantities.Contains(quantity);
+        internal override bool Accepts(ItemTypeGroup group, string ownerId, IQuantity quantity) => Quantities.Any(q => q.EumQuantity.Item == quantity.EumQuantity.Item);
     }
 
     /// <summary>Accepts node, reach and catchment items whose owner id is listed; global items are not accepted.</summary>
