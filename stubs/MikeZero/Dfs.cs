@@ -1,5 +1,5 @@
 // Stand-in for the maker's DFS file library: the public types (enums, interfaces, factories, builder) shared by
-// dfs0, dfs2 and dfsu files. Files are JSON (see DfsJson.cs); an open reads the whole file and releases it.
+// dfs0, dfs2 and dfsu files. Files are JSON (see DfsJson.cs); an open reads the whole file and holds it till Close.
 using System;
 using System.Collections.Generic;
 using System.Linq;
