@@ -17,8 +17,8 @@ namespace LANNOLOR.Services.Provider.MIKE
             if (!Directory.Exists(rootFolder))
                 throw new ArgumentException(string.Format("Folder '{0}' does not exist", rootFolder));
             // The trailing separator makes the root act as a folder for Uri.MakeRelativeUri and
-            // for the prefix test in CombineWithRoot.
-            _rootFolder = rootFolder.EndsWith(Path.DirectorySeparatorChar) ? rootFolder : rootFolder + Path.DirectorySeparatorChar;
+            // for the prefix test in CombineWithRoot; the full path lets a relative root make a Uri.
+            _rootFolder = Path.GetFullPath(rootFolder.EndsWith(Path.DirectorySeparatorChar) ? rootFolder : rootFolder + Path.DirectorySeparatorChar);
         }
 
         private string CombineWithRoot(string relativePath)

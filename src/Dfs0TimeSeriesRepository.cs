@@ -57,8 +57,8 @@ namespace LANNOLOR.Services.Provider.MIKE
 
         public override bool Contains(string id)
         {
-            var dfs0File = DfsFileFactory.DfsGenericOpen(_filePath);
             var timeSeriesId = Dfs0TimeSeriesRepositoryId.Parse(id);
+            var dfs0File = DfsFileFactory.DfsGenericOpen(_filePath);
             // Matching uses only the parts the id supplies, so a bare name matches any item number
             // and a bare number matches any name.
             var res = dfs0File.ItemInfo.Any(timeSeriesId.EqualTo);
@@ -84,33 +84,39 @@ namespace LANNOLOR.Services.Provider.MIKE
 
             IDfsDynamicItemInfo dfsItem;
             var dts = new TimeSeriesData<double>();
-            if ((dfsItem = GetItem(dfs0File, id)) != null)
+            try
             {
-                // Both branches compute the same times; the casts differ only because
-                // StartDateTime lives on the equidistant and non-equidistant axis types
-                // separately.
-                if (dfs0File.FileInfo.TimeAxis.IsEquidistant())
+                if ((dfsItem = GetItem(dfs0File, id)) != null)
                 {
-                    for (var j = 0; j < dfs0File.FileInfo.TimeAxis.NumberOfTimeSteps; j++)
+                    // Both branches compute the same times; the casts differ only because
+                    // StartDateTime lives on the equidistant and non-equidistant axis types
+                    // separately.
+                    if (dfs0File.FileInfo.TimeAxis.IsEquidistant())
                     {
-                        var itemData = dfs0File.ReadItemTimeStep(dfsItem.ItemNumber, j);
-                        dts.Append(
-                            ((IDfsEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis)),
-                            Convert.ToDouble(itemData.Data.GetValue(0)));
+                        for (var j = 0; j < dfs0File.FileInfo.TimeAxis.NumberOfTimeSteps; j++)
+                        {
+                            var itemData = dfs0File.ReadItemTimeStep(dfsItem.ItemNumber, j);
+                            dts.Append(
+                                ((IDfsEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis)),
+                                Convert.ToDouble(itemData.Data.GetValue(0)));
+                        }
                     }
-                }
-                else
-                {
-                    for (var j = 0; j < dfs0File.FileInfo.TimeAxis.NumberOfTimeSteps; j++)
+                    else
                     {
-                        var itemData = dfs0File.ReadItemTimeStep(dfsItem.ItemNumber, j);
-                        dts.Append(
-                            ((IDfsNonEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis)),
-                            Convert.ToDouble(itemData.Data.GetValue(0)));
+                        for (var j = 0; j < dfs0File.FileInfo.TimeAxis.NumberOfTimeSteps; j++)
+                        {
+                            var itemData = dfs0File.ReadItemTimeStep(dfsItem.ItemNumber, j);
+                            dts.Append(
+                                ((IDfsNonEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis)),
+                                Convert.ToDouble(itemData.Data.GetValue(0)));
+                        }
                     }
                 }
             }
-            dfs0File.Close();
+            finally
+            {
+                dfs0File.Close();
+            }
             // An item with zero time steps is reported as missing rather than as an empty series.
             return dts.Count > 0 ? dts.ToMaybe<ITimeSeriesData<double>>() : Maybe.Empty<ITimeSeriesData<double>>();
         }
@@ -120,29 +126,35 @@ namespace LANNOLOR.Services.Provider.MIKE
             // Opens the file for editing; values are written only into existing time steps, so the
             // file's time axis never grows.
             var dfs0File = DfsFileFactory.DfsGenericOpenEdit(_filePath);
-            IDfsDynamicItemInfo dfsItem;
-            if ((dfsItem = GetItem(dfs0File, id)) != null)
+            try
             {
-                var dfsTimes = new List<DateTime>();
-                var isEquidistant = dfs0File.FileInfo.TimeAxis.IsEquidistant();
-                for (var j = 0; j < dfs0File.FileInfo.TimeAxis.NumberOfTimeSteps; j++)
+                IDfsDynamicItemInfo dfsItem;
+                if ((dfsItem = GetItem(dfs0File, id)) != null)
                 {
-                    var itemData = dfs0File.ReadItemTimeStep(dfsItem.ItemNumber, j);
-                    dfsTimes.Add(isEquidistant 
-                        ? ((IDfsEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis))
-                        : ((IDfsNonEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis)));
-                }
-                for (var i = 0; i < data.DateTimes.Count; i++)
-                {
-                    var dt = data.DateTimes[i];
-                    // Exact DateTime equality is required; input times that fall between or
-                    // outside the stored steps are silently skipped.
-                    var index = dfsTimes.IndexOf(dt);
-                    if (index != -1)
-                        dfs0File.WriteItemTimeStep(dfsItem.ItemNumber, index, dfs0File.FileInfo.TimeAxis.ToRelativeTime(dt), new[] { Convert.ToSingle(data.Values[i]) });
+                    var dfsTimes = new List<DateTime>();
+                    var isEquidistant = dfs0File.FileInfo.TimeAxis.IsEquidistant();
+                    for (var j = 0; j < dfs0File.FileInfo.TimeAxis.NumberOfTimeSteps; j++)
+                    {
+                        var itemData = dfs0File.ReadItemTimeStep(dfsItem.ItemNumber, j);
+                        dfsTimes.Add(isEquidistant 
+                            ? ((IDfsEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis))
+                            : ((IDfsNonEqCalendarAxis)dfs0File.FileInfo.TimeAxis).StartDateTime.AddSeconds(itemData.TimeInSeconds(dfs0File.FileInfo.TimeAxis)));
+                    }
+                    for (var i = 0; i < data.DateTimes.Count; i++)
+                    {
+                        var dt = data.DateTimes[i];
+                        // Exact DateTime equality is required; input times that fall between or
+                        // outside the stored steps are silently skipped.
+                        var index = dfsTimes.IndexOf(dt);
+                        if (index != -1)
+                            dfs0File.WriteItemTimeStep(dfsItem.ItemNumber, index, dfs0File.FileInfo.TimeAxis.ToRelativeTime(dt), new[] { Convert.ToSingle(data.Values[i]) });
+                    }
                 }
             }
-            dfs0File.Close();
+            finally
+            {
+                dfs0File.Close();
+            }
         }
 
         private List<TimeSeries<string, double>> _GetTimeSeries(string filePath)

@@ -37,9 +37,9 @@ namespace LANNOLOR.Services.Provider.MIKE
 
         public bool EqualTo(IDfsDynamicItemInfo dfsItem)
         {
-            // Null name, negative number or null quantity act as wildcards, so Parse's fallback id
-            // with number -1 matches by name only.
-            if ((ItemName == null || dfsItem.Name == ItemName) &&
+            // Null or empty name, negative number or null quantity act as wildcards, so Parse's fallback id
+            // with number -1 matches by name only, and "2(name:)" by number only.
+            if ((string.IsNullOrEmpty(ItemName) || dfsItem.Name == ItemName) &&
                 (ItemNo < 0 || dfsItem.ItemNumber == ItemNo) &&
                 (EumQuantity == null || dfsItem.Quantity.Item == EumQuantity.Item))
                 return true;
@@ -69,7 +69,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                     prefix = matches.Value;
 
                 // Greedy match: in "2(name:a)(b)" the name becomes "a)(b".
-                matches = Regex.Match(s, "\\(name:.+\\)");
+                matches = Regex.Match(s, "\\(name:.*\\)");
                 if (matches.Success)
                     item = matches.Value;
 

@@ -256,9 +256,9 @@ namespace LANNOLOR.Services.Provider.MIKE
                 {
                     for (var i = 0; i < timeSeries.Data.Values.Count; i++)
                     {
-                        // Unlike the single series writer, a null value here throws; a series
+                        // As in the single series writer, a null value is left as 0; a series
                         // longer than the first overflows the array.
-                        values[i, j] = timeSeries.Data.Values[i].Value;
+                        values[i, j] = timeSeries.Data.Values[i] ?? 0;
                     }
                     j++;
                 }
@@ -271,10 +271,10 @@ namespace LANNOLOR.Services.Provider.MIKE
                     var datetime = firstTimeSeries.Data.DateTimes[i];
                     var time = temporalAxis.ToRelativeSeconds(datetime);
                     // A non-equidistant step is written as one call per item in item order, with
-                    // each call carrying the same time.
+                    // each call carrying the same time; a null value is written as 0.
                     for (var j = 0; j < timeSeriesCollection.Count; j++)
                     {
-                        var value = timeSeriesCollection.ElementAt(j).Data.Values[i].Value;
+                        var value = timeSeriesCollection.ElementAt(j).Data.Values[i] ?? 0;
                         file.WriteItemTimeStepNext(time, new[] { value });
                     }
                 }

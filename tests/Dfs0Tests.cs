@@ -90,6 +90,7 @@ public class Dfs0Tests : IDisposable
     [InlineData("2(name:Rain)[eum:eumIPrecipitationRate]", true)]
     [InlineData("1(name:Rain)", false)]
     [InlineData("1(name:Level)[eum:eumIPrecipitationRate]", false)]
+    [InlineData("2(name:)", true)] // new Dfs0TimeSeriesRepositoryId(2).ToString()
     public void Contains_MatchesEveryPartTheIdGives(string id, bool expected)
     {
         Assert.Equal(expected, new Dfs0TimeSeriesRepository(F("equidistant.dfs0")).Contains(id));
@@ -155,6 +156,7 @@ public class Dfs0Tests : IDisposable
         Assert.Equal(("old mill/my gauge.dfs0;Level", "old mill"), (spaced.Id, spaced.Group));
         Assert.Contains(spaced.Id, repo.GetFullNames());
         Check(repo.GetValues(spaced.Id), Gauge, 7, 9.5);
+        Assert.Equal(repo.GetFullNames(), new Dfs0GroupedTimeSeriesRepository(Path.GetRelativePath(Environment.CurrentDirectory, _dir)).GetFullNames());
     }
 
     [Fact]
@@ -177,6 +179,20 @@ public class Dfs0Tests : IDisposable
         repo.Update(Series("nonequidistant.dfs0;Level", "Level", "nonequidistant.dfs0", "Level", 1, 2, 3));
         Check(repo.GetValues("nonequidistant.dfs0;Level"), NonEq, 1, 2, 3);
         Check(repo.GetValues("nonequidistant.dfs0;Flow"), NonEq, 10, 20, 12.5);
+    }
+
+    [Theory]
+    [InlineData("equidistant.dfs0", "Rain")]
+    [InlineData("nonequidistant.dfs0", "Flow")]
+    public void Update_WritesAMissingValueAsZero_AndKeepsTheOtherItems(string file, string other)
+    {
+        var repo = new Dfs0GroupedTimeSeriesRepository(_dir);
+        var expected = repo.GetValues(file + ";" + other).Single().Values;
+        var level = Series(file + ";Level", "Level", file, "Level", 1, 2, 3);
+        level.Data.Values[1] = null;
+        repo.Update(level);
+        Assert.Equal(new double?[] { 1, 0, 3 }, repo.GetValues(file + ";Level").Single().Values);
+        Assert.Equal(expected, repo.GetValues(file + ";" + other).Single().Values);
     }
 
     [Fact]
