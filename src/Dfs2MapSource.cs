@@ -85,7 +85,7 @@ namespace LANNOLOR.Services.Provider.MIKE
             int directionItem = parameters.GetParameter("direction_item", -1);
             Dictionary<double, MapStyleBand> palette = style.GetPalette();
             Bitmap bitmap = new Bitmap(width, height);
-            Graphics graphic = Graphics.FromImage(bitmap);
+            using Graphics graphic = Graphics.FromImage(bitmap);
             bool isGoogle = crs.IsGoogle();
             BoundingBox googleBbox = (isGoogle ? bbox : bbox.LonLatToGoogle());
             if (isGoogle)
@@ -107,85 +107,97 @@ namespace LANNOLOR.Services.Provider.MIKE
             string vCacheId = (vItem == -1 ? "" : this._GetCacheId(file, vItem, timestamp, fileInfo.LastWriteTime));
             string speedCacheId = (speedItem == -1 ? "" : this._GetCacheId(file, speedItem, timestamp, fileInfo.LastWriteTime));
             string directionCacheId = (directionItem == -1 ? "" : this._GetCacheId(file, directionItem, timestamp, fileInfo.LastWriteTime));
-            if (googleBbox.Intersects(this._bboxGoogle))
+            lock (this._syncRoot)
             {
-                if (vectorMode != "only" && !this._cacheQueue.Contains(cacheId))
+                if (googleBbox.Intersects(this._bboxGoogle))
                 {
-                    this._GetData(file, item, timestamp, cacheId);
-                }
-                if (vectorMode != "none")
-                {
-                    if (!this._cacheQueue.Contains(uCacheId) && !string.IsNullOrWhiteSpace(uCacheId))
+                    // Move this request's cached items to the back, so that loading the others below does
+                    // not evict them.
+                    foreach (string id in new[] { cacheId, uCacheId, vCacheId, speedCacheId, directionCacheId })
                     {
-                        this._GetData(file, uItem, timestamp, uCacheId);
+                        if (this._cacheQueue.Remove(id))
+                        {
+                            this._cacheQueue.Add(id);
+                        }
                     }
-                    if (!this._cacheQueue.Contains(vCacheId) && !string.IsNullOrWhiteSpace(vCacheId))
+                    if (vectorMode != "only" && !this._cacheQueue.Contains(cacheId))
                     {
-                        this._GetData(file, vItem, timestamp, vCacheId);
-                    }
-                    if (!this._cacheQueue.Contains(speedCacheId) && !string.IsNullOrWhiteSpace(speedCacheId))
-                    {
-                        this._GetData(file, speedItem, timestamp, speedCacheId);
-                    }
-                    if (!this._cacheQueue.Contains(directionCacheId) && !string.IsNullOrWhiteSpace(directionCacheId))
-                    {
-                        this._GetData(file, directionItem, timestamp, directionCacheId);
-                    }
-                }
-                foreach (string key in this._dataElements.Keys)
-                {
-                    MapGraphicElement element = this._dataElements[key];
-                    if (!googleBbox.Intersects(element.GoogleBoundingBox))
-                    {
-                        continue;
-                    }
-                    elementIds.Add(element.Id);
-                }
-                if (elementIds.Count > 0)
-                {
-                    if (vectorMode != "only")
-                    {
-                        bool contour = parameters.GetParameter("contour", true);
-                        Dictionary<string, double> nodeData = this._cacheNodeData[cacheId];
-                        Dictionary<string, double> elementData = this._cacheElementData[cacheId];
-                        bool contourLine = parameters.GetParameter("contour_line", false);
-                        Color contourLineColor = ("#" + parameters.GetParameter("contour_line_color", "000000")).ToColor();
-                        MapGraphic.PaintMap(graphic, origin, pixelWidth, pixelHeight, height, palette, contour, contourLine, contourLineColor, elementIds, this._dataElements, this._dataNodes, nodeData, elementData);
+                        this._GetData(file, item, timestamp, cacheId);
                     }
                     if (vectorMode != "none")
                     {
-                        Dictionary<string, double> firstVectorData = null;
-                        Dictionary<string, double> secondVectorData = null;
-                        int vectorEvery = parameters.GetParameter("vector_every", 1);
-                        double vectorLowerLimit = parameters.GetParameter("vector_lower_limit", 0.1);
-                        double vectorUpperLimit = parameters.GetParameter("vector_upper_limit", 1.5);
-                        Color vectorColor = ("#" + parameters.GetParameter("vector_color", "000000")).ToColor();
-                        List<string> vectorElementIds = new List<string>();
-                        for (int i = 0; i < elementIds.Count; i++)
+                        if (!this._cacheQueue.Contains(uCacheId) && !string.IsNullOrWhiteSpace(uCacheId))
                         {
-                            int gridX = -1;
-                            int gridY = -1;
-                            this._GetGridXY(elementIds[i], out gridX, out gridY);
-                            if (gridX % vectorEvery != 0 || gridY % vectorEvery != 0)
+                            this._GetData(file, uItem, timestamp, uCacheId);
+                        }
+                        if (!this._cacheQueue.Contains(vCacheId) && !string.IsNullOrWhiteSpace(vCacheId))
+                        {
+                            this._GetData(file, vItem, timestamp, vCacheId);
+                        }
+                        if (!this._cacheQueue.Contains(speedCacheId) && !string.IsNullOrWhiteSpace(speedCacheId))
+                        {
+                            this._GetData(file, speedItem, timestamp, speedCacheId);
+                        }
+                        if (!this._cacheQueue.Contains(directionCacheId) && !string.IsNullOrWhiteSpace(directionCacheId))
+                        {
+                            this._GetData(file, directionItem, timestamp, directionCacheId);
+                        }
+                    }
+                    foreach (string key in this._dataElements.Keys)
+                    {
+                        MapGraphicElement element = this._dataElements[key];
+                        if (!googleBbox.Intersects(element.GoogleBoundingBox))
+                        {
+                            continue;
+                        }
+                        elementIds.Add(element.Id);
+                    }
+                    if (elementIds.Count > 0)
+                    {
+                        if (vectorMode != "only")
+                        {
+                            bool contour = parameters.GetParameter("contour", true);
+                            Dictionary<string, double> nodeData = this._cacheNodeData[cacheId];
+                            Dictionary<string, double> elementData = this._cacheElementData[cacheId];
+                            bool contourLine = parameters.GetParameter("contour_line", false);
+                            Color contourLineColor = ("#" + parameters.GetParameter("contour_line_color", "000000")).ToColor();
+                            MapGraphic.PaintMap(graphic, origin, pixelWidth, pixelHeight, height, palette, contour, contourLine, contourLineColor, elementIds, this._dataElements, this._dataNodes, nodeData, elementData);
+                        }
+                        if (vectorMode != "none")
+                        {
+                            Dictionary<string, double> firstVectorData = null;
+                            Dictionary<string, double> secondVectorData = null;
+                            int vectorEvery = parameters.GetParameter("vector_every", 1);
+                            double vectorLowerLimit = parameters.GetParameter("vector_lower_limit", 0.1);
+                            double vectorUpperLimit = parameters.GetParameter("vector_upper_limit", 1.5);
+                            Color vectorColor = ("#" + parameters.GetParameter("vector_color", "000000")).ToColor();
+                            List<string> vectorElementIds = new List<string>();
+                            for (int i = 0; i < elementIds.Count; i++)
                             {
-                                continue;
+                                int gridX = -1;
+                                int gridY = -1;
+                                this._GetGridXY(elementIds[i], out gridX, out gridY);
+                                if (gridX % vectorEvery != 0 || gridY % vectorEvery != 0)
+                                {
+                                    continue;
+                                }
+                                vectorElementIds.Add(elementIds[i]);
                             }
-                            vectorElementIds.Add(elementIds[i]);
+                            string vectorType = "";
+                            if (!string.IsNullOrWhiteSpace(uCacheId) && !string.IsNullOrWhiteSpace(vCacheId))
+                            {
+                                vectorType = "uv";
+                                firstVectorData = this._cacheElementData[uCacheId];
+                                secondVectorData = this._cacheElementData[vCacheId];
+                            }
+                            else if (!string.IsNullOrWhiteSpace(speedCacheId) && !string.IsNullOrWhiteSpace(directionCacheId))
+                            {
+                                vectorType = "sd";
+                                firstVectorData = this._cacheElementData[speedCacheId];
+                                secondVectorData = this._cacheElementData[directionCacheId];
+                            }
+                            MapGraphic.PaintMapVector(graphic, origin, pixelWidth, pixelHeight, height, vectorEvery, vectorLowerLimit, vectorUpperLimit, vectorColor, vectorElementIds, this._dataElements, this._dataNodes, firstVectorData, secondVectorData, vectorType);
                         }
-                        string vectorType = "";
-                        if (!string.IsNullOrWhiteSpace(uCacheId) && !string.IsNullOrWhiteSpace(vCacheId))
-                        {
-                            vectorType = "uv";
-                            firstVectorData = this._cacheElementData[uCacheId];
-                            secondVectorData = this._cacheElementData[vCacheId];
-                        }
-                        else if (!string.IsNullOrWhiteSpace(speedCacheId) && !string.IsNullOrWhiteSpace(directionCacheId))
-                        {
-                            vectorType = "sd";
-                            firstVectorData = this._cacheElementData[speedCacheId];
-                            secondVectorData = this._cacheElementData[directionCacheId];
-                        }
-                        MapGraphic.PaintMapVector(graphic, origin, pixelWidth, pixelHeight, height, vectorEvery, vectorLowerLimit, vectorUpperLimit, vectorColor, vectorElementIds, this._dataElements, this._dataNodes, firstVectorData, secondVectorData, vectorType);
                     }
                 }
             }
@@ -223,8 +235,15 @@ namespace LANNOLOR.Services.Provider.MIKE
                         timeStepIndex = i;
                     }
                 }
-                IDfsItemData2D<float> dfsItemData2D = (IDfsItemData2D<float>)dfs2File.ReadItemTimeStep(item, timeStepIndex);
-                ((Dfs123File)dfs2File).Close();
+                IDfsItemData2D<float> dfsItemData2D;
+                try
+                {
+                    dfsItemData2D = (IDfsItemData2D<float>)dfs2File.ReadItemTimeStep(item, timeStepIndex);
+                }
+                finally
+                {
+                    ((Dfs123File)dfs2File).Close();
+                }
                 for (int j = 0; j < ((IDfsAxisEqD1)this._spatialAxis).XCount; j++)
                 {
                     for (int k = 0; k < this._spatialAxis.YCount; k++)

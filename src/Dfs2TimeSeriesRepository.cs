@@ -42,31 +42,38 @@ namespace LANNOLOR.Services.Provider.MIKE
         {
             var timeSeriesId = new Dfs2dTimeSeriesId(id);
             Dfs2File dfsFile = DfsFileFactory.Dfs2FileOpen(_filePath);
-            IDfsSimpleDynamicItemInfo itemInfo = dfsFile.ItemInfo
-                                                         .FirstOrDefault(i => i.Name == timeSeriesId.Item);
-
-            if (itemInfo == null)
-                return Maybe.Empty<TimeSeries<string, double>>();
-
-            _GetMapCoordinates(dfsFile, timeSeriesId, out Int32 x, out Int32 y);
-
-            // Only negative indices are rejected here; an index past the grid end is passed to the
-            // read.
-            if (x < 0 || y < 0)
-                return Maybe.Empty<TimeSeries<string, double>>();
-
-            Single[,] values = Dfs2Util.ReadFloatTimeSeriesByPoint(dfsFile, x, y);
-
-            // Values are read only to confirm the point exists; the returned series carries no
-            // data.
-            if (values != null)
+            try
             {
-                var timeSeries = new TimeSeries<String, Double>(id, itemInfo.Name);
+                IDfsSimpleDynamicItemInfo itemInfo = dfsFile.ItemInfo
+                                                             .FirstOrDefault(i => i.Name == timeSeriesId.Item);
 
-                return timeSeries.ToMaybe();
+                if (itemInfo == null)
+                    return Maybe.Empty<TimeSeries<string, double>>();
+
+                _GetMapCoordinates(dfsFile, timeSeriesId, out Int32 x, out Int32 y);
+
+                // Only negative indices are rejected here; an index past the grid end is passed to the
+                // read.
+                if (x < 0 || y < 0)
+                    return Maybe.Empty<TimeSeries<string, double>>();
+
+                Single[,] values = Dfs2Util.ReadFloatTimeSeriesByPoint(dfsFile, x, y);
+
+                // Values are read only to confirm the point exists; the returned series carries no
+                // data.
+                if (values != null)
+                {
+                    var timeSeries = new TimeSeries<String, Double>(id, itemInfo.Name);
+
+                    return timeSeries.ToMaybe();
+                }
+
+                return Maybe.Empty<TimeSeries<string, double>>();
             }
-
-            return Maybe.Empty<TimeSeries<string, double>>();
+            finally
+            {
+                dfsFile.Close();
+            }
         }
 
         /// <summary>
@@ -78,39 +85,44 @@ namespace LANNOLOR.Services.Provider.MIKE
         {
             var timeSeriesId = new Dfs2dTimeSeriesId(id);
             Dfs2File dfsFile = DfsFileFactory.Dfs2FileOpen(_filePath);
-            IDfsSimpleDynamicItemInfo itemInfo = dfsFile.ItemInfo
-                                                         .FirstOrDefault(i => i.Name == timeSeriesId.Item);
-
-            if (itemInfo == null)
-                return Maybe.Empty<ITimeSeriesData<double>>();
-
-            _GetMapCoordinates(dfsFile, timeSeriesId, out Int32 x, out Int32 y);
-
-            if (x < 0 || y < 0)
-                return Maybe.Empty<ITimeSeriesData<double>>();
-            
-            Single[,] values = Dfs2Util.ReadFloatTimeSeriesByPoint(dfsFile, x, y);
-            
-            if (values == null)
-                return Maybe.Empty<ITimeSeriesData<double>>();
-            
-            int nTimesteps = dfsFile.FileInfo.TimeAxis.NumberOfTimeSteps;
-            DateTime[] dateTimes = dfsFile.FileInfo.TimeAxis.GetDateTimes();
-            var timeSeriesValues = new TimeSeriesData<Double>();
-
-            for (var t = 0; t < nTimesteps; t++)
+            try
             {
-                // Columns are 0-based item positions, so the 1-based item number is reduced by
-                // one.
-                Single value = values[t, itemInfo.ItemNumber - 1];
-                DateTime dateTime = dateTimes[t];
-                
-                timeSeriesValues.Append(dateTime, value);
-            }
-            
-            dfsFile.Close();
+                IDfsSimpleDynamicItemInfo itemInfo = dfsFile.ItemInfo
+                                                             .FirstOrDefault(i => i.Name == timeSeriesId.Item);
 
-            return timeSeriesValues.ToMaybe<ITimeSeriesData<double>>();
+                if (itemInfo == null)
+                    return Maybe.Empty<ITimeSeriesData<double>>();
+
+                _GetMapCoordinates(dfsFile, timeSeriesId, out Int32 x, out Int32 y);
+
+                if (x < 0 || y < 0)
+                    return Maybe.Empty<ITimeSeriesData<double>>();
+
+                Single[,] values = Dfs2Util.ReadFloatTimeSeriesByPoint(dfsFile, x, y);
+
+                if (values == null)
+                    return Maybe.Empty<ITimeSeriesData<double>>();
+
+                int nTimesteps = dfsFile.FileInfo.TimeAxis.NumberOfTimeSteps;
+                DateTime[] dateTimes = dfsFile.FileInfo.TimeAxis.GetDateTimes();
+                var timeSeriesValues = new TimeSeriesData<Double>();
+
+                for (var t = 0; t < nTimesteps; t++)
+                {
+                    // Columns are 0-based item positions, so the 1-based item number is reduced by
+                    // one.
+                    Single value = values[t, itemInfo.ItemNumber - 1];
+                    DateTime dateTime = dateTimes[t];
+
+                    timeSeriesValues.Append(dateTime, value);
+                }
+
+                return timeSeriesValues.ToMaybe<ITimeSeriesData<double>>();
+            }
+            finally
+            {
+                dfsFile.Close();
+            }
         }
 
         /// <summary>Retrieves the date time stamps of all the time series with the corresponding id.</summary>
@@ -121,30 +133,37 @@ namespace LANNOLOR.Services.Provider.MIKE
         public override Maybe<SortedSet<DateTime>> GetDateTimes(string id)
         {
             Dfs2File dfsFile = DfsFileFactory.Dfs2FileOpen(_filePath);
-            var dateTimes = new SortedSet<DateTime>();
+            try
+            {
+                var dateTimes = new SortedSet<DateTime>();
 
-            // For an equidistant axis the times come from the axis itself; otherwise each step's
-            // time is read from the data of item 1.
-            if (dfsFile.FileInfo.TimeAxis.IsEquidistant())
-            {
-                foreach (DateTime dateTime in dfsFile.FileInfo.TimeAxis.GetDateTimes())
+                // For an equidistant axis the times come from the axis itself; otherwise each step's
+                // time is read from the data of item 1.
+                if (dfsFile.FileInfo.TimeAxis.IsEquidistant())
                 {
-                    dateTimes.Add(dateTime);
+                    foreach (DateTime dateTime in dfsFile.FileInfo.TimeAxis.GetDateTimes())
+                    {
+                        dateTimes.Add(dateTime);
+                    }
                 }
-            }
-            else
-            {
-                for (var i = 0; i < dfsFile.FileInfo.TimeAxis.NumberOfTimeSteps; i++)
+                else
                 {
-                    IDfsItemData item = dfsFile.ReadItemTimeStep(1, i);
-                    dateTimes.Add((dfsFile.FileInfo.TimeAxis as IDfsNonEqCalendarAxis).StartDateTime.AddSeconds(item.TimeInSeconds(dfsFile.FileInfo.TimeAxis)));
+                    for (var i = 0; i < dfsFile.FileInfo.TimeAxis.NumberOfTimeSteps; i++)
+                    {
+                        IDfsItemData item = dfsFile.ReadItemTimeStep(1, i);
+                        dateTimes.Add((dfsFile.FileInfo.TimeAxis as IDfsNonEqCalendarAxis).StartDateTime.AddSeconds(item.TimeInSeconds(dfsFile.FileInfo.TimeAxis)));
+                    }
                 }
+
+                if (!dateTimes.Any())
+                    return Maybe.Empty<SortedSet<DateTime>>();
+
+                return dateTimes.ToMaybe();
             }
-            
-            if (!dateTimes.Any())
-                return Maybe.Empty<SortedSet<DateTime>>();
-            
-            return dateTimes.ToMaybe();
+            finally
+            {
+                dfsFile.Close();
+            }
         }
 
         private void _GetMapCoordinates(Dfs2File dfs2File, Dfs2dTimeSeriesId timeSeriesId, out Int32 x, out Int32 y)

@@ -39,7 +39,18 @@ namespace LANNOLOR.Services.Provider.MIKE
         /// <value>The time steps.</value>
         public override IList<DateTime> DateTimes
         {
-            get { return _GetDateTimes(DfsFileFactory.Dfs2FileOpen(_filePath)); }
+            get
+            {
+                var dfs = DfsFileFactory.Dfs2FileOpen(_filePath);
+                try
+                {
+                    return _GetDateTimes(dfs);
+                }
+                finally
+                {
+                    dfs.Close();
+                }
+            }
         }
 
         /// <summary>
@@ -54,30 +65,37 @@ namespace LANNOLOR.Services.Provider.MIKE
                 // The file is opened on every read of this property and each call builds a fresh
                 // list.
                 var dfs = DfsFileFactory.Dfs2FileOpen(_filePath);
-                foreach (var info in dfs.ItemInfo)
+                try
                 {
-                    // The spatial axis is cast to an equidistant 2D axis, so a dfs2 file with any
-                    // other spatial axis throws here.
-                    var time = (IDfsAxisEqD2)dfs.SpatialAxis;
-                    var item = new Item<string>(info.Name, info.Name);
-                    item.Metadata.Add("dataType", info.DataType);
-                    item.Metadata.Add("valueType", info.ValueType);
-                    item.Metadata.Add("quantity", info.Quantity.ItemDescription);
-                    item.Metadata.Add("unit", info.Quantity.UnitDescription);
-                    item.Metadata.Add("x0", time.X0);
-                    item.Metadata.Add("y0", time.Y0);
-                    // x1 and y1 are grid extents (count times spacing) without the x0 or y0
-                    // offset, unlike the x1 and y1 that Get reports.
-                    item.Metadata.Add("x1", time.XCount * time.Dx);
-                    item.Metadata.Add("y1", time.YCount * time.Dy);
-                    item.Metadata.Add("dx", time.Dx);
-                    item.Metadata.Add("dy", time.Dy);
-                    item.Metadata.Add("nx", time.XCount);
-                    item.Metadata.Add("ny", time.YCount);
-                    item.Metadata.Add("projection", dfs.FileInfo.Projection.WKTString);
-                    items.Add(item);
+                    foreach (var info in dfs.ItemInfo)
+                    {
+                        // The spatial axis is cast to an equidistant 2D axis, so a dfs2 file with any
+                        // other spatial axis throws here.
+                        var time = (IDfsAxisEqD2)dfs.SpatialAxis;
+                        var item = new Item<string>(info.Name, info.Name);
+                        item.Metadata.Add("dataType", info.DataType);
+                        item.Metadata.Add("valueType", info.ValueType);
+                        item.Metadata.Add("quantity", info.Quantity.ItemDescription);
+                        item.Metadata.Add("unit", info.Quantity.UnitDescription);
+                        item.Metadata.Add("x0", time.X0);
+                        item.Metadata.Add("y0", time.Y0);
+                        // x1 and y1 are grid extents (count times spacing) without the x0 or y0
+                        // offset, unlike the x1 and y1 that Get reports.
+                        item.Metadata.Add("x1", time.XCount * time.Dx);
+                        item.Metadata.Add("y1", time.YCount * time.Dy);
+                        item.Metadata.Add("dx", time.Dx);
+                        item.Metadata.Add("dy", time.Dy);
+                        item.Metadata.Add("nx", time.XCount);
+                        item.Metadata.Add("ny", time.YCount);
+                        item.Metadata.Add("projection", dfs.FileInfo.Projection.WKTString);
+                        items.Add(item);
+                    }
+                    return items;
                 }
-                return items;
+                finally
+                {
+                    dfs.Close();
+                }
             }
         }
 
@@ -90,44 +108,51 @@ namespace LANNOLOR.Services.Provider.MIKE
         public override Maybe<object> Get(string itemId, DateTime dateTime)
         {
             var dfs = DfsFileFactory.Dfs2FileOpen(_filePath);
-            var itemsId = dfs.ItemInfo.Select(r => r.Name).ToList();
-            int timeStep = _GetDateTimes(dfs).IndexOf(dateTime);
-            // An unknown date or item name gives an empty Maybe rather than an exception; a time
-            // must match a step exactly.
-            if (timeStep == -1 || !itemsId.Contains(itemId))
-                return Maybe.Empty<object>();
-            // ReadItemTimeStep takes a 1-based item number, hence the +1 on the 0-based name
-            // index; the time step index stays 0-based.
-            var normal = (float[])dfs.ReadItemTimeStep(itemsId.IndexOf(itemId) + 1, timeStep).Data;
-            // Delete values are replaced by 0 so they do not skew the colour range; a real zero
-            // and a missing cell then look the same.
-            for (var i = 0; i < normal.Length; i++)
-                if (normal[i].Equals(dfs.FileInfo.DeleteValueFloat))
-                    normal[i] = 0;
-            var info = dfs.ItemInfo[itemsId.IndexOf(itemId)];
-            var time = (IDfsAxisEqD2)dfs.SpatialAxis;
-            // The raster corners come from the projection origin, not the axis X0 and Y0 used in
-            // Items; the far corner is the grid's extent turned into longitude/latitude.
-            var x0 = dfs.FileInfo.Projection.Longitude;
-            var y0 = dfs.FileInfo.Projection.Latitude;
-            new Cartography(dfs.FileInfo.Projection.WKTString, x0, y0, dfs.FileInfo.Projection.Orientation, true)
-                .Xy2Geo(time.XCount * time.Dx, time.YCount * time.Dy, out double x1, out double y1);
-            var raster = new Raster(dateTime, info.Name, normal)
+            try
             {
-                GeoCenter = new PointF((float)(x0 + ((x1 - x0) / 2)), (float)(y0 + ((y1 - y0) / 2))),
-                PixelValueUnit = info.Quantity.UnitDescription,
-                Size = new Size(time.XCount, time.YCount)
-            };
-            raster.Metadata.Add("dataType", info.DataType.ToString());
-            raster.Metadata.Add("valueType", info.ValueType.ToString());
-            raster.Metadata.Add("quantity", info.Quantity.ItemDescription);
-            raster.Metadata.Add("unit", info.Quantity.UnitDescription);
-            raster.Metadata.Add("x0", x0);
-            raster.Metadata.Add("y0", y0);
-            raster.Metadata.Add("x1", x1);
-            raster.Metadata.Add("y1", y1);
-            raster.Metadata.Add("projection", dfs.FileInfo.Projection.WKTString);
-            return raster.ToMaybe<object>();
+                var itemsId = dfs.ItemInfo.Select(r => r.Name).ToList();
+                int timeStep = _GetDateTimes(dfs).IndexOf(dateTime);
+                // An unknown date or item name gives an empty Maybe rather than an exception; a time
+                // must match a step exactly.
+                if (timeStep == -1 || !itemsId.Contains(itemId))
+                    return Maybe.Empty<object>();
+                // ReadItemTimeStep takes a 1-based item number, hence the +1 on the 0-based name
+                // index; the time step index stays 0-based.
+                var normal = (float[])dfs.ReadItemTimeStep(itemsId.IndexOf(itemId) + 1, timeStep).Data;
+                // Delete values are replaced by 0 so they do not skew the colour range; a real zero
+                // and a missing cell then look the same.
+                for (var i = 0; i < normal.Length; i++)
+                    if (normal[i].Equals(dfs.FileInfo.DeleteValueFloat))
+                        normal[i] = 0;
+                var info = dfs.ItemInfo[itemsId.IndexOf(itemId)];
+                var time = (IDfsAxisEqD2)dfs.SpatialAxis;
+                // The raster corners come from the projection origin, not the axis X0 and Y0 used in
+                // Items; the far corner is the grid's extent turned into longitude/latitude.
+                var x0 = dfs.FileInfo.Projection.Longitude;
+                var y0 = dfs.FileInfo.Projection.Latitude;
+                new Cartography(dfs.FileInfo.Projection.WKTString, x0, y0, dfs.FileInfo.Projection.Orientation, true)
+                    .Xy2Geo(time.XCount * time.Dx, time.YCount * time.Dy, out double x1, out double y1);
+                var raster = new Raster(dateTime, info.Name, normal)
+                {
+                    GeoCenter = new PointF((float)(x0 + ((x1 - x0) / 2)), (float)(y0 + ((y1 - y0) / 2))),
+                    PixelValueUnit = info.Quantity.UnitDescription,
+                    Size = new Size(time.XCount, time.YCount)
+                };
+                raster.Metadata.Add("dataType", info.DataType.ToString());
+                raster.Metadata.Add("valueType", info.ValueType.ToString());
+                raster.Metadata.Add("quantity", info.Quantity.ItemDescription);
+                raster.Metadata.Add("unit", info.Quantity.UnitDescription);
+                raster.Metadata.Add("x0", x0);
+                raster.Metadata.Add("y0", y0);
+                raster.Metadata.Add("x1", x1);
+                raster.Metadata.Add("y1", y1);
+                raster.Metadata.Add("projection", dfs.FileInfo.Projection.WKTString);
+                return raster.ToMaybe<object>();
+            }
+            finally
+            {
+                dfs.Close();
+            }
         }
         
         private List<DateTime> _GetDateTimes(Dfs2File dfs)

@@ -48,6 +48,31 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.False(repo.GetValues(id).HasValue);
         }
 
+        [Theory]
+        [InlineData("Item=depth;X=1;Y=0")]
+        [InlineData("Item=depth;X=-1;Y=0")]
+        [InlineData("Item=nope;X=0;Y=0")]
+        public void TimeSeriesRepository_CallsReleaseTheFile(string id)
+        {
+            foreach (Action<Dfs2TimeSeriesRepository> call in new Action<Dfs2TimeSeriesRepository>[] { r => r.Get(id), r => r.GetValues(id), r => r.GetDateTimes(id) })
+            {
+                string file = TempCopy(File2);
+                call(new Dfs2TimeSeriesRepository(file));
+                AssertReleased(file);
+            }
+        }
+
+        [Fact]
+        public void TimeStepServer_CallsReleaseTheFile()
+        {
+            foreach (Action<Dfs2TimeStepServer> call in new Action<Dfs2TimeStepServer>[] { s => _ = s.DateTimes, s => _ = s.Items, s => s.Get("depth", T1), s => s.Get("nope", T1) })
+            {
+                string file = TempCopy(File2);
+                call(new Dfs2TimeStepServer(file));
+                AssertReleased(file);
+            }
+        }
+
         [Fact]
         public void TimeStepServer_DateTimesItemsAndRaster()
         {
@@ -159,7 +184,32 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal(None, map.GetPixel(20, 120).ToArgb()); // vector only: no fill
         }
 
+        // The cache holds five item/time entries: with depth at 01:30 the oldest of five, loading u and v evicts none it needs.
+        [Fact]
+        public void MapSource_CachedItemIsKeptWhenVectorItemsAreLoaded()
+        {
+            var source = new Dfs2MapSource(File2, new Parameters());
+            Bitmap Map(string p) => source.GetMap(MapStyle.Parse(Palette), "EPSG:4326", new BoundingBox(10, 55, 13, 57), 300, 200, Parameters.Parse(p));
+            foreach (string p in new[] { "item=1;timestamp=2020-01-01T01:30:00", "item=1", "item=2", "item=3", "item=4" })
+                Map(p + (p.Contains("timestamp") ? "" : ";timestamp=2020-01-01T00:00:00")).Dispose();
+            using var map = Map("item=1;timestamp=2020-01-01T01:30:00;vector_mode=both;u_item=2;v_item=3");
+            Assert.Equal(Red, map.GetPixel(20, 180).ToArgb()); // cell (0,0) = 10
+        }
+
         // The arrow is one pixel wide; its row/column depends on how the centre rounds, so look one pixel either side.
+        private static string TempCopy(string path)
+        {
+            string copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, Path.GetFileName(path));
+            File.Copy(path, copy);
+            return copy;
+        }
+
+        // Throws IOException while any handle on the file is still open.
+        private static void AssertReleased(string path)
+        {
+            new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
+        }
+
         private static bool Magenta(Bitmap map, int x, int y)
         {
             return Enumerable.Range(-1, 3).Any(d => map.GetPixel(x + d, y).ToArgb() == unchecked((int)0xFFFF00FF)
