@@ -154,7 +154,7 @@ namespace LANNOLOR.Services.Provider.MIKE
             Color colorLines = ("#" + parameters.GetParameter("contour_line_color", "000000")).ToColor();
 
             var image = new Bitmap(width, height);
-            Graphics graphic = Graphics.FromImage(image);
+            using Graphics graphic = Graphics.FromImage(image);
             Boolean iscrsgoogle = crs.IsGoogle();
             // Bounding box tests and pixel sizes are all done in the Google (web mercator) system,
             // so a lon/lat request is converted first.
@@ -180,38 +180,41 @@ namespace LANNOLOR.Services.Provider.MIKE
             if (!_metadataLoaded)
                 _GetMetaData(file);
 
-            if (googleBbox.Intersects(_bboxGoogle))
+            lock (_syncRoot)
             {
-                /****************************************************/
-                /// element contouring                             ///
-                /****************************************************/
-                //check if cache data is available, otherwise read from file.
-                if (!_cacheQueue.Contains(cacheId))
-                    _GetData(file, item, timestamp, cacheId);
-
-                // Only elements that had a value in some earlier read are present here, so
-                // elements that were always delete values are never drawn.
-                ICollection<String> elIds = _dataElements.Keys;
-
-                //identify candidate elements.
-                foreach (String elId in elIds)
+                if (googleBbox.Intersects(_bboxGoogle))
                 {
-                    MapGraphicElement element = _dataElements[elId];
+                    /****************************************************/
+                    /// element contouring                             ///
+                    /****************************************************/
+                    //check if cache data is available, otherwise read from file.
+                    if (!_cacheQueue.Contains(cacheId))
+                        _GetData(file, item, timestamp, cacheId);
 
-                    if (googleBbox.Intersects(element.GoogleBoundingBox))
-                        elementIds.Add(element.Id);
-                }
+                    // Only elements that had a value in some earlier read are present here, so
+                    // elements that were always delete values are never drawn.
+                    ICollection<String> elIds = _dataElements.Keys;
 
-                //if no element found, exit.
-                if (elementIds.Count > 0)
-                {
-                    // Indexing assumes the id is still cached; another request may evict it after
-                    // the check above once five newer ids have been added.
-                    Dictionary<String, Double> cacheNodes = _cacheNodeData[cacheId];
-                    Dictionary<String, Double> cacheElements = _cacheElementData[cacheId];
+                    //identify candidate elements.
+                    foreach (String elId in elIds)
+                    {
+                        MapGraphicElement element = _dataElements[elId];
 
-                    MapGraphic.PaintMap(graphic, pt, pixWidth, pixHeight, height, palette, contourring, contourLines, colorLines, elementIds,
-                                        _dataElements, _dataNodes, cacheNodes, cacheElements);
+                        if (googleBbox.Intersects(element.GoogleBoundingBox))
+                            elementIds.Add(element.Id);
+                    }
+
+                    //if no element found, exit.
+                    if (elementIds.Count > 0)
+                    {
+                        // The id is still cached: the lock keeps other requests from evicting it after
+                        // the check above.
+                        Dictionary<String, Double> cacheNodes = _cacheNodeData[cacheId];
+                        Dictionary<String, Double> cacheElements = _cacheElementData[cacheId];
+
+                        MapGraphic.PaintMap(graphic, pt, pixWidth, pixHeight, height, palette, contourring, contourLines, colorLines, elementIds,
+                                            _dataElements, _dataNodes, cacheNodes, cacheElements);
+                    }
                 }
             }
 
@@ -246,11 +249,17 @@ namespace LANNOLOR.Services.Provider.MIKE
                 if (timeStep < 0 || timeStep >= dfsuFile.NumberOfTimeSteps)
                     timeStep = 0;
 
-                var dataAll = (Single[])dfsuFile.ReadItemTimeStep(item, timeStep).Data;
-
-                // The file is closed before the loops, so all later work uses only the array read
-                // here.
-                dfsuFile.Close();
+                Single[] dataAll;
+                try
+                {
+                    dataAll = (Single[])dfsuFile.ReadItemTimeStep(item, timeStep).Data;
+                }
+                finally
+                {
+                    // The file is closed before the loops, so all later work uses only the array read
+                    // here.
+                    dfsuFile.Close();
+                }
 
                 var cacheNodes = new Dictionary<String, Double>();
                 var cacheElements = new Dictionary<String, Double>();

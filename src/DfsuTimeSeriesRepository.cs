@@ -43,19 +43,26 @@ namespace LANNOLOR.Services.Provider.MIKE
         {
             var timeSeriesId = new Dfs2dTimeSeriesId(id);
             DfsuFile dfsuFile = DfsuFile.Open(_filePath);
-            IDfsSimpleDynamicItemInfo itemInfo = dfsuFile.ItemInfo
-                                                         .FirstOrDefault(i => i.Name == timeSeriesId.Item);
+            try
+            {
+                IDfsSimpleDynamicItemInfo itemInfo = dfsuFile.ItemInfo
+                                                             .FirstOrDefault(i => i.Name == timeSeriesId.Item);
 
-            if (itemInfo == null)
-                return Maybe.Empty<TimeSeries<string, double>>();
+                if (itemInfo == null)
+                    return Maybe.Empty<TimeSeries<string, double>>();
 
-            // A true return means no element was found, so the id is reported as missing.
-            if (_GetElementId(timeSeriesId, dfsuFile, out Int32 _))
-                return Maybe.Empty<TimeSeries<string, double>>();
+                // A true return means no element was found, so the id is reported as missing.
+                if (_GetElementId(timeSeriesId, dfsuFile, out Int32 _))
+                    return Maybe.Empty<TimeSeries<string, double>>();
 
-            var timeSeries = new TimeSeries<String, Double>(id, itemInfo.Name);
+                var timeSeries = new TimeSeries<String, Double>(id, itemInfo.Name);
 
-            return timeSeries.ToMaybe();
+                return timeSeries.ToMaybe();
+            }
+            finally
+            {
+                dfsuFile.Close();
+            }
         }
 
         /// <summary>Retrieves the date time stamps of all the time series with the corresponding id.</summary>
@@ -66,13 +73,20 @@ namespace LANNOLOR.Services.Provider.MIKE
         public override Maybe<SortedSet<DateTime>> GetDateTimes(String id)
         {
             DfsuFile dfsuFile = DfsuFile.Open(_filePath);
-            var dateTimes = new SortedSet<DateTime>(dfsuFile.GetDateTimes());
+            try
+            {
+                var dateTimes = new SortedSet<DateTime>(dfsuFile.GetDateTimes());
 
-            // A file with no time steps gives an empty result rather than an empty set.
-            if (!dateTimes.Any())
-                return Maybe.Empty<SortedSet<DateTime>>();
+                // A file with no time steps gives an empty result rather than an empty set.
+                if (!dateTimes.Any())
+                    return Maybe.Empty<SortedSet<DateTime>>();
 
-            return dateTimes.ToMaybe();
+                return dateTimes.ToMaybe();
+            }
+            finally
+            {
+                dfsuFile.Close();
+            }
         }
 
         /// <summary>
@@ -84,36 +98,41 @@ namespace LANNOLOR.Services.Provider.MIKE
         {
             var timeSeriesId = new Dfs2dTimeSeriesId(id);
             DfsuFile dfsuFile = DfsuFile.Open(_filePath);
-            IDfsSimpleDynamicItemInfo itemInfo = dfsuFile.ItemInfo
-                                                         .FirstOrDefault(i => i.Name == timeSeriesId.Item);
-
-            if (itemInfo == null)
-                return Maybe.Empty<ITimeSeriesData<Double>>();
-
-            // A true return means no element id was resolved; elementId is then negative and must
-            // not be used as an index.
-            if (_GetElementId(timeSeriesId, dfsuFile, out Int32 elementId))
-                return Maybe.Empty<ITimeSeriesData<Double>>();
-            
-            int nTimesteps = dfsuFile.NumberOfTimeSteps;
-            DateTime[] timestamps = dfsuFile.GetDateTimes();
-            var timeSeriesValues = new TimeSeriesData<Double>();
-            
-            for (var timestep = 0; timestep < nTimesteps; timestep++)
+            try
             {
-                IDfsItemData item = dfsuFile.ReadItemTimeStep(itemInfo.ItemNumber, timestep);
-                var values = (Single[])item.Data;
-                // Element values are indexed by the 0-based element number, the same index that
-                // _GetIntersectElement returns.
-                Single value = values[elementId];
-                DateTime dateTime = timestamps[timestep];
+                IDfsSimpleDynamicItemInfo itemInfo = dfsuFile.ItemInfo
+                                                             .FirstOrDefault(i => i.Name == timeSeriesId.Item);
 
-                timeSeriesValues.Append(dateTime, value);
+                if (itemInfo == null)
+                    return Maybe.Empty<ITimeSeriesData<Double>>();
+
+                // A true return means no element id was resolved; elementId is then negative and must
+                // not be used as an index.
+                if (_GetElementId(timeSeriesId, dfsuFile, out Int32 elementId))
+                    return Maybe.Empty<ITimeSeriesData<Double>>();
+
+                int nTimesteps = dfsuFile.NumberOfTimeSteps;
+                DateTime[] timestamps = dfsuFile.GetDateTimes();
+                var timeSeriesValues = new TimeSeriesData<Double>();
+
+                for (var timestep = 0; timestep < nTimesteps; timestep++)
+                {
+                    IDfsItemData item = dfsuFile.ReadItemTimeStep(itemInfo.ItemNumber, timestep);
+                    var values = (Single[])item.Data;
+                    // Element values are indexed by the 0-based element number, the same index that
+                    // _GetIntersectElement returns.
+                    Single value = values[elementId];
+                    DateTime dateTime = timestamps[timestep];
+
+                    timeSeriesValues.Append(dateTime, value);
+                }
+
+                return timeSeriesValues.ToMaybe<ITimeSeriesData<Double>>();
             }
-            
-            dfsuFile.Close();
-
-            return timeSeriesValues.ToMaybe<ITimeSeriesData<Double>>();
+            finally
+            {
+                dfsuFile.Close();
+            }
         }
 
         private Boolean _GetElementId(Dfs2dTimeSeriesId timeSeriesId, DfsuFile dfsuFile, out Int32 elementId)

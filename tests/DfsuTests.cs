@@ -50,6 +50,21 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Theory]
+        [InlineData("Item=level;ElementId=1")]
+        [InlineData("Item=level;X=501800;Y=6201800")]
+        [InlineData("Item=nope;ElementId=0")]
+        public void TimeSeriesRepository_CallsReleaseTheFile(string id)
+        {
+            foreach (Action<DfsuTimeSeriesRepository> call in new Action<DfsuTimeSeriesRepository>[] { r => r.Get(id), r => r.GetValues(id), r => r.GetDateTimes(id) })
+            {
+                string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "mesh.dfsu");
+                File.Copy(FileU, file);
+                call(new DfsuTimeSeriesRepository(file));
+                new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None).Dispose(); // throws while a handle is open
+            }
+        }
+
+        [Theory]
         [InlineData("Item=level", "Either X and Y or Latitude and Longitude or ElementId must be provided")]
         [InlineData("Item=level;ElementId=1;X=0;Y=0", "Specify either ElementId or coordinates. Not both.")]
         [InlineData("Item=level;Z=1", "Unknown part of id Z")]
