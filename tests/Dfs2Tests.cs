@@ -196,7 +196,6 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal(Red, map.GetPixel(20, 180).ToArgb()); // cell (0,0) = 10
         }
 
-        // The arrow is one pixel wide; its row/column depends on how the centre rounds, so look one pixel either side.
         private static string TempCopy(string path)
         {
             string copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, Path.GetFileName(path));
@@ -210,6 +209,7 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
         }
 
+        // The arrow is one pixel wide; its row/column depends on how the centre rounds, so look one pixel either side.
         private static bool Magenta(Bitmap map, int x, int y)
         {
             return Enumerable.Range(-1, 3).Any(d => map.GetPixel(x + d, y).ToArgb() == unchecked((int)0xFFFF00FF)
