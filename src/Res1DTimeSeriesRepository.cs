@@ -219,6 +219,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                         // before it is added.
                         dataItem.NumberWithinGroup = resultData.Nodes.Count;
                         resultData.Nodes.Add(newNode);
+                        _resultNodeDataSetCache[_filePath][timeSeriesId.ObjId] = newNode;
                     }
                     break;
 
@@ -380,6 +381,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                         newCatchment.DataItems.Add(dataItem);
                         dataItem.NumberWithinGroup = resultData.Catchments.Count;
                         resultData.Catchments.Add(newCatchment);
+                        _resultCatchmentDataSetCache[_filePath][timeSeriesId.ObjId] = newCatchment;
                     }
                     break;
             }
@@ -1472,6 +1474,7 @@ namespace LANNOLOR.Services.Provider.MIKE
             // An external cache passed to the constructor is cleared here as well.
             _resultDataCache.Clear();
             _derivedResults = null;
+            _resultDataStatistics.Clear();
 
             // Must run before Save so that item counts and links reflect the items added or
             // removed.

@@ -203,6 +203,34 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Fact]
+        public void Add_TwoQuantitiesToOneNewNodeAndCatchment_MakeOneElementEach()
+        {
+            var file = Res1DData.Copy();
+            new Res1DTimeSeriesRepository(file).Add(new[]
+            {
+                Res1DData.Series("WaterLevel;eumIWaterLevel;eumUmeter;Node;N9", 1, 2, 3),
+                Res1DData.Series("Depth;eumIWaterDepth;eumUmeter;Node;N9", 4, 5, 6),
+                Res1DData.Series("RunOff;eumIDischarge;eumUm3PerSec;Catchment;C9", 7, 8, 9),
+                Res1DData.Series("Rain;eumIDischarge;eumUm3PerSec;Catchment;C9", 0, 1, 0),
+            });
+
+            var repo = new Res1DTimeSeriesRepository(file);
+            Res1DData.AssertValues(repo.GetValues("Depth;eumIWaterDepth;eumUmeter;Node;N9").Single(), 4, 5, 6);
+            Res1DData.AssertValues(repo.GetValues("Rain;eumIDischarge;eumUm3PerSec;Catchment;C9").Single(), 0, 1, 0);
+        }
+
+        [Fact]
+        public void Statistics_AfterUpdate_HoldTheNewValuesOnly()
+        {
+            var repo = new Res1DTimeSeriesRepository(Res1DData.Copy());
+            Assert.Equal(23.6, repo.ResultDataStatistics[Res1DData.WlMH1].Sum, 5);
+            repo.Update(Res1DData.Series(Res1DData.WlMH1, 9.1, 9.2, 9.3));
+            var stat = repo.ResultDataStatistics[Res1DData.WlMH1];
+            Assert.Equal(27.6, stat.Sum, 4);
+            Assert.Equal(9.1, stat.Min, 5);
+        }
+
+        [Fact]
         public void Update_NodeAndReachSeries_ReadBack()
         {
             var file = Res1DData.Copy();
