@@ -280,7 +280,8 @@ namespace LANNOLOR.Services.Provider.MIKE
 
             if (quantity.Description == QuantityNamePipeFilling || quantity.Description == QuantityNamePressure)
             {
-                if (typeReach == 0)
+                // The calculation also reads the end nodes' ground and bottom levels.
+                if (typeReach == 0 || !levelStartNode.HasValue || !levelEndNode.HasValue)
                     return false;
                 return true;
             }
@@ -593,9 +594,8 @@ namespace LANNOLOR.Services.Provider.MIKE
                                 levelEndNode = endOutlet.GroundLevel;
                             }
 
-                            // Bottom levels are read without null checks, so a reach whose end
-                            // node is neither outlet nor sewer node would throw here; the
-                            // capability check only tests ground levels.
+                            // Bottom levels are read without null checks; the capability check
+                            // admits only reaches whose end nodes are outlets or sewer nodes.
                             levelBottomStartNode = (startOutlet != null) ? startOutlet.BottomLevel : startSewerNode.BottomLevel;
                             levelBottomEndNode = (endOutlet != null) ? endOutlet.BottomLevel : endSewerNode.BottomLevel;
 
@@ -621,15 +621,15 @@ namespace LANNOLOR.Services.Provider.MIKE
                                     // not from node bottom levels.
                                     var levelNodeChain = startLevel + (endLevel - startLevel) / L * chainage;
 
-                                    // A critical level that is zero is treated as unset and falls
-                                    // back to the node's ground level, matching the node
+                                    // A critical level that is NaN or zero is treated as unset and
+                                    // falls back to the node's ground level, matching the node
                                     // calculation below.
                                     var levelCriticalStartNodeChain =
-                                        !levelCriticalStartNode.HasValue || levelCriticalStartNode.Value == 0
+                                        !levelCriticalStartNode.HasValue || Double.IsNaN(levelCriticalStartNode.Value) || levelCriticalStartNode.Value == 0
                                             ? levelStartNode.Value
                                             : levelCriticalStartNode.Value;
                                     var levelCriticalEndNodeChain =
-                                        !levelCriticalEndNode.HasValue || levelCriticalEndNode.Value == 0
+                                        !levelCriticalEndNode.HasValue || Double.IsNaN(levelCriticalEndNode.Value) || levelCriticalEndNode.Value == 0
                                             ? levelEndNode.Value
                                             : levelCriticalEndNode.Value;
 

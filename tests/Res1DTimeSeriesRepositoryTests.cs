@@ -167,6 +167,21 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Res1DData.AssertValues(Repo(";-derived:Flood,Depth,Filling").GetValues(id).Single(), v0, v1, v2);
         }
 
+        [Fact]
+        public void Derived_NaNCriticalLevelAndPlainEndNode()
+        {
+            var file = Res1DData.Copy();
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"criticalLevel\": 9.5", "\"criticalLevel\": \"NaN\""));
+            // MH1 without a critical level: its ground level (10) is used, as on the node
+            Res1DData.AssertValues(new Res1DTimeSeriesRepository(file + ";-derived").GetValues("Water minus Critical Level;eumIWaterLevel;eumUmeter;Link;P1;0").Single(), -2.5, -1.8, -2.1);
+
+            // MH1 a plain node without levels: the pipe gets no filling, and the file still loads
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"type\": \"Manhole\"", "\"type\": \"Node\""));
+            var repo = new Res1DTimeSeriesRepository(file + ";-derived:Filling");
+            Res1DData.AssertValues(repo.GetValues(Res1DData.WlMH1).Single(), 7.5, 8.2, 7.9);
+            Assert.DoesNotContain(repo.GetIds(), id => id.StartsWith("Filling"));
+        }
+
         [Theory]
         [InlineData("")]
         [InlineData("{0};-filter:I(x)")]
