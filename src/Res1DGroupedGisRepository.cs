@@ -29,7 +29,7 @@ namespace LANNOLOR.Services.Provider.MIKE
         {
             var connection = new Res1DConnection(connectionString);
             _fileExtension = connection.FileExtension;
-            _rootFolder = connection.Path;
+            _rootFolder = Path.GetFullPath(connection.Path);
 
             string fileExtension = _fileExtension.ToLower();
             // A folder tree is required; a connection string that points at a single file is

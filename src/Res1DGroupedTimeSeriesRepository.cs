@@ -46,7 +46,7 @@ namespace LANNOLOR.Services.Provider.MIKE
         {
             var properties = new Res1DConnection(connectionString);
             _fileExtension = properties.FileExtension;
-            _rootFolder = properties.Path;
+            _rootFolder = Path.GetFullPath(properties.Path);
             // Lower-cased copy, used only when the extension as given is not in the supported set,
             // so ".RES1D" is accepted as ".res1d".
             var defaultFileExtension = _fileExtension.ToLower();
@@ -391,9 +391,9 @@ namespace LANNOLOR.Services.Provider.MIKE
             foreach (var file in res1dFiles)
             {
                 // The relative URI from the root to the file becomes the group, so a file
-                // "C:\data\a\r.res1d" under root "C:\data\" gives "a/r.res1d". Without a trailing
-                // separator on the root, Uri treats its last segment as a file name, and the
-                // result then starts with that folder's name.
+                // "C:\data\a\r.res1d" under root "C:\data\" gives "a/r.res1d". The root is made
+                // absolute in the constructor and ends in a separator, else Uri would treat its
+                // last segment as a file name.
                 var rootFolder = new Uri(_rootFolder);
                 var element = new Uri(file.FullFilePath);
                 var relPath = rootFolder.MakeRelativeUri(element);

@@ -143,6 +143,14 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Fact]
+        public void RelativeRoot_ListsAndGets()
+        {
+            var repo = new Res1DGroupedGisRepository(Path.GetRelativePath(Environment.CurrentDirectory, Res1DData.Root));
+            Assert.Equal(new[] { "a/x.res1d;Node", "b/y.res1d;Catchment" }, repo.GetFullNames().OrderBy(s => s));
+            Assert.Equal("N1", repo.Get("a/x.res1d;Node", true).Single().Features.Single().AttributeValues["ID"]);
+        }
+
+        [Fact]
         public void Extension_SelectsFiles()
         {
             Assert.Equal(new[] { "z.res11;Catchment" }, Repo(";res11").GetIds());

@@ -44,6 +44,14 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Fact]
+        public void RelativeRoot_ListsAndGets()
+        {
+            var repo = new Res1DGroupedTimeSeriesRepository(Path.GetRelativePath(Environment.CurrentDirectory, Res1DData.Root));
+            Assert.Equal(new[] { X, Y }, repo.GetIds().OrderBy(s => s));
+            Res1DData.AssertValues(repo.Get(X).Single().Data, 2, 3);
+        }
+
+        [Fact]
         public void Extension_SelectsFiles()
         {
             Assert.Equal(new[] { "z.res11;RunOff;eumIDischarge;eumUm3PerSec;Catchment;K1" },
