@@ -27,8 +27,8 @@ namespace LANNOLOR.Services.Provider.MIKE
         private readonly string _fileExtension;
         
         /// <summary>
-        /// Created on the first load of a result file into the cache by this instance, and only
-        /// when EnableDerivedData is set at that moment.
+        /// Created on the first load of a result file into the cache by this instance, when
+        /// EnableDerivedData is set at that moment, or else by AddDerivedResults.
         /// </summary>
         private Res1DDerivedData _derivedResults;
         /// <summary>
@@ -53,13 +53,13 @@ namespace LANNOLOR.Services.Provider.MIKE
 
         /// <summary>
         /// Passing null forwards null to the derived data, which the load step does on the first
-        /// load. Nothing happens while EnableDerivedData is false.
+        /// load. Nothing happens while EnableDerivedData is false. The file is loaded if needed.
         /// </summary>
         public void AddDerivedResults(List<IQuantity> quantities = null)
         {
             if (EnableDerivedData)
             {
-                _derivedResults.EnableDerivedData(quantities);
+                (_derivedResults ??= new Res1DDerivedData(_GetResultData(_filePath))).EnableDerivedData(quantities);
             }
         }
 

@@ -81,6 +81,20 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal("WaterLevel", derivedFrom[1].Single().ToString());
         }
 
+        [Fact]
+        public void AddDerivedResults_BeforeLoadAndOnSharedCache()
+        {
+            var repo = new Res1DGisRepository(Res1DData.Network + ";-derived");
+            repo.AddDerivedResults();
+            Assert.Contains("Depth", Ids(repo.Get("Node", true).Single().Features[0]));
+
+            var cache = new Dictionary<string, LANNOLOR.Mike1D.ResultDataAccess.ResultData>();
+            new Res1DGisRepository(Res1DData.Network, cache).GetAll();
+            var shared = new Res1DGisRepository(Res1DData.Network + ";-derived", cache);
+            shared.AddDerivedResults();
+            Assert.Contains("Flood", Ids(shared.Get("Node", true).Single().Features[0]));
+        }
+
         [Theory]
         [InlineData("network.res1d", "Node", true)]
         [InlineData("network.res1d", "Link", true)]
