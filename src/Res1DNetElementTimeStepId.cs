@@ -111,9 +111,9 @@ namespace LANNOLOR.Services.Provider.MIKE
                     case Res1DNetElementType.Weir:
                     case Res1DNetElementType.Valve:
                     case Res1DNetElementType.Orifice:
-                        // An empty or non-numeric chainage throws here, so every reach-type id
-                        // must carry a chainage, such as "Weir;W1;0".
-                        return new Res1DNetElementTimeStepId(type, netElemId, double.Parse(chainageString, CultureInfo.InvariantCulture));
+                        // An empty or missing chainage gives none, as Name writes it; a
+                        // non-numeric one throws here.
+                        return new Res1DNetElementTimeStepId(type, netElemId, chainageString == string.Empty ? (double?)null : double.Parse(chainageString, CultureInfo.InvariantCulture));
                 }
 
                 // Reached for a parsed type that has no case above.

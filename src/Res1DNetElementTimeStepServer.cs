@@ -208,12 +208,12 @@ namespace LANNOLOR.Services.Provider.MIKE
                         {
                             if (timeStepIndex < dataItem.NumberOfTimeSteps)
                             {
-                                // In this branch values are added without setting 'any', so a
-                                // result holding only these values is still returned as empty.
-                                if (gridPointIndex == -1)
+                                // Without a chainage the first element of each item is taken.
+                                if (timeStepId.Chainage == null)
                                 {
                                     float value = dataItem.GetValue(timeStepIndex, 0);
                                     timeStepData.Data.Add(dataItem.Quantity, value);
+                                    any = true;
                                 }
                                 else
                                 {

@@ -76,6 +76,9 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal(new Dictionary<string, double> { ["Discharge"] = 0.3 }, Get(server, "Link;P1;50", Res1DData.T2));
             Assert.Equal(new Dictionary<string, double> { ["Discharge"] = 0.2 }, Get(server, "Weir;W1;5", Res1DData.T1));
             Assert.Equal(new Dictionary<string, double> { ["RunOff"] = 0.02 }, Get(server, "Catchment;C1", Res1DData.T2));
+            // without a chainage: the first element of each item
+            Assert.Equal(new Dictionary<string, double> { ["WaterLevel"] = 8.2, ["Discharge"] = -0.4 }, Get(server, "Link;P1", Res1DData.T1));
+            Assert.Equal(new Dictionary<string, double> { ["Discharge"] = 0.2 }, Get(server, "Weir;W1;", Res1DData.T1));
         }
 
         [Fact]
@@ -86,7 +89,6 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.False(server.Get("Node;NOPE", Res1DData.T1).HasValue);
             Assert.False(server.Get("Link;P1;70", Res1DData.T1).HasValue);                   // no grid point there
             Assert.False(server.Get("Node;MH1", Res1DData.T1.AddMinutes(5)).HasValue);       // time not in file
-            Assert.Throws<ArgumentException>(() => server.Get("Link;P1", Res1DData.T1));      // chainage missing
             Assert.Throws<ArgumentException>(() => server.Get("Global;TotalRunoff", Res1DData.T1));
         }
 
