@@ -136,10 +136,10 @@ namespace LANNOLOR.Services.Provider.MIKE
                     case Res1DNetElementType.Weir:
                     case Res1DNetElementType.Valve:
                     case Res1DNetElementType.Orifice:
-                        // Structure types need a seventh field. If it is missing or empty, parsing
-                        // fails and the catch reports it. Invariant culture reads '12.5' as twelve
-                        // and a half.
-                        var chainage = Convert.ToDouble(tacItemUnitTypeAndObjId[6], CultureInfo.InvariantCulture);
+                        // Structure types need a seventh field. If it is missing, parsing fails and
+                        // the catch reports it; an empty one, as Name writes it, gives no chainage.
+                        // Invariant culture reads '12.5' as twelve and a half.
+                        var chainage = tacItemUnitTypeAndObjId[6] == string.Empty ? (double?)null : Convert.ToDouble(tacItemUnitTypeAndObjId[6], CultureInfo.InvariantCulture);
                         return new Res1DGroupedTimeSeriesId(path, quantityId, item, unit, type, objId, chainage);
                     default:
                         throw new NotImplementedException(string.Format("Type '{0}' is not implemented.", type));

@@ -189,9 +189,9 @@ namespace LANNOLOR.Services.Provider.MIKE
                     case Res1DNetElementType.Valve:
                     case Res1DNetElementType.Orifice:
                         // A sixth field is required here; a missing one throws
-                        // IndexOutOfRangeException and an empty one throws FormatException, and
-                        // either surfaces as the ArgumentException below.
-                        var chainage = Convert.ToDouble(items[5], CultureInfo.InvariantCulture);
+                        // IndexOutOfRangeException, which surfaces as the ArgumentException below.
+                        // An empty one, as Name writes it, gives no chainage.
+                        var chainage = items[5] == string.Empty ? (double?)null : Convert.ToDouble(items[5], CultureInfo.InvariantCulture);
                         return new Res1DTimeSeriesId(quantityId, item, unit, type, objId, chainage);
                     default:
                         throw new NotImplementedException(string.Format("Type '{0}' is not implemented.", type));

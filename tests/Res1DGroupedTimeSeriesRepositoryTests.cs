@@ -71,6 +71,7 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Throws<ArgumentException>(() => repo.GetByGroup(".."));
             Assert.Throws<ArgumentException>(() => repo.GetFullNames(Res1DData.Dir));
             Assert.StartsWith("Could not parse time series id string", Assert.Throws<ArgumentException>(() => repo.GetValues("a/x.res1d;WaterLevel;eumIWaterLevel;eumUmeter;Link;P1")).Message);
+            Assert.False(repo.Contains("a/x.res1d;Discharge;eumIDischarge;eumUm3PerSec;Weir;W1;")); // a weir id without chainage parses
             Assert.Throws<NotImplementedException>(() => repo.SetValues(X, new TimeSeriesData<double>()));
         }
     }

@@ -120,6 +120,13 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.StartsWith("Could not parse time series id string", ex.Message);
         }
 
+        [Fact]
+        public void StructureIdWithoutChainage_ParsesBack()
+        {
+            var name = new Res1DTimeSeriesId("Discharge", LANNOLOR.Generic.MikeZero.eumItem.eumIDischarge, LANNOLOR.Generic.MikeZero.eumUnit.eumUm3PerSec, Res1DNetElementType.Weir, "W1").Name;
+            Assert.Equal(name, Res1DTimeSeriesId.Parse(name).Name);
+        }
+
         [Theory]
         [InlineData(";-filter:Q(1, eumIWaterLevel)", Res1DData.WlMH1 + "|WaterLevel;eumIWaterLevel;eumUmeter;Node;B1|" + Res1DData.WlP1 + "0|" + Res1DData.WlP1 + "100")]
         [InlineData(";-filter:NID(MH1)", Res1DData.WlMH1)]
