@@ -309,7 +309,8 @@ namespace LANNOLOR.Services.Provider.MIKE
                             {
                                 for (int i = 0; i < resultData.TimesList.Count; i++)
                                 {
-                                    newTimeData.Add();
+                                    if (newTimeData.NumberOfTimeSteps <= i)
+                                        newTimeData.Add();
                                     if (i < existingItem.NumberOfTimeSteps)
                                         newTimeData.SetValue(i, h, existingItem.TimeData.GetValue(i, h));
                                 }
@@ -572,9 +573,8 @@ namespace LANNOLOR.Services.Provider.MIKE
 
                 case Res1DNetElementType.Node:
                     var resultNodeDataSet = _GetRes1DNodeDataSet(_filePath, timeSeriesId.ObjId);
-                    // A missing node gives a null data set here, and the loop then throws a
-                    // NullReferenceException. The reach and catchment branches behave the same
-                    // way.
+                    // A missing node, reach or catchment removes nothing.
+                    if (resultNodeDataSet == null) break;
                     foreach (var item in resultNodeDataSet.DataItems)
                     {
                         if (item.Quantity.Equals(timeSeriesId.Quantity))
@@ -595,6 +595,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                 case Res1DNetElementType.Valve:
                 case Res1DNetElementType.Orifice:
                     var resultReachDataSet = _GetRes1DReachDataSet(_filePath, timeSeriesId.Type, timeSeriesId.ObjId);
+                    if (resultReachDataSet == null) return;
                     int dataItemIndex = -1;
                     for (int i=0; i < resultReachDataSet.DataItems.Count; i++)
                     {
@@ -678,6 +679,7 @@ namespace LANNOLOR.Services.Provider.MIKE
 
                 case Res1DNetElementType.Catchment:
                     var resultCatchmentDataSet = _GetRes1DCatchmentDataSet(_filePath, timeSeriesId.ObjId);
+                    if (resultCatchmentDataSet == null) break;
                     foreach (var item in resultCatchmentDataSet.DataItems)
                     {
                         if (item.Quantity.Equals(timeSeriesId.Quantity))

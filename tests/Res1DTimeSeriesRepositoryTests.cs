@@ -253,6 +253,18 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Fact]
+        public void Add_SecondChainage_MergedItemHasOneStepPerTime()
+        {
+            var file = Res1DData.Copy();
+            var cache = new Dictionary<string, LANNOLOR.Mike1D.ResultDataAccess.ResultData>();
+            var repo = new Res1DTimeSeriesRepository(file, cache);
+            repo.GetValues(Res1DData.WlP1 + "0");
+            var data = cache[file]; // the loaded data the repository shares
+            repo.Add(Res1DData.Series(Res1DData.WlP1 + "50", 7.2, 7.9, 7.6));
+            Assert.Equal(3, data.Reaches[0].DataItems.Single(i => i.Quantity.Id == "WaterLevel").NumberOfTimeSteps);
+        }
+
+        [Fact]
         public void Update_NodeAndReachSeries_ReadBack()
         {
             var file = Res1DData.Copy();
