@@ -245,9 +245,8 @@ namespace LANNOLOR.Services.Provider.MIKE
                             }
                         }
 
-                        // A quantity not yet on the reach gets a single-column item. If no grid
-                        // point matches the chainage exactly, IndexList stays unset and
-                        // NumberWithinGroup keeps its initial value of zero.
+                        // A quantity not yet on the reach gets a single-column item. A chainage
+                        // that no grid point matches exactly is rejected.
                         if (existingItem == null) // New data item
                         {
                             for (int i = 0; i < resultReachDataSet.GridPoints.Count; i++)
@@ -261,6 +260,10 @@ namespace LANNOLOR.Services.Provider.MIKE
                                     break;
                                 }
                             }
+                            if (dataItem.IndexList == null)
+                                throw new Exception(string.Format(
+                                    "Gridpoint with chainage {0} not found in reach {1} when adding dataitem {2}",
+                                    timeSeriesId.Chainage, timeSeriesId.ObjId, timeSeriesId.Quantity));
                             resultReachDataSet.DataItems.Add(dataItem);
                         }
                         else

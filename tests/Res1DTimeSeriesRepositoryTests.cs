@@ -221,6 +221,8 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Throws<Exception>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series(Res1DData.WlMH1, 1, 2, 3)));
             var ex = Assert.Throws<Exception>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series(Res1DData.WlP1 + "70", 1, 2, 3)));
             Assert.StartsWith("Gridpoint with chainage 70 not found in reach P1", ex.Message);
+            ex = Assert.Throws<Exception>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series("Depth;eumIWaterDepth;eumUmeter;Link;P1;70", 1, 2, 3)));
+            Assert.StartsWith("Gridpoint with chainage 70 not found in reach P1", ex.Message); // a new quantity too
             Assert.Throws<NotImplementedException>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series(Res1DData.WlP1.Replace("P1", "P9") + "0", 1, 2, 3)));
         }
 
