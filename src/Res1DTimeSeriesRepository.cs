@@ -219,6 +219,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                         // before it is added.
                         dataItem.NumberWithinGroup = resultData.Nodes.Count;
                         resultData.Nodes.Add(newNode);
+                        _resultNodeDataSetCache[_filePath][timeSeriesId.ObjId] = newNode;
                     }
                     break;
 
@@ -244,9 +245,8 @@ namespace LANNOLOR.Services.Provider.MIKE
                             }
                         }
 
-                        // A quantity not yet on the reach gets a single-column item. If no grid
-                        // point matches the chainage exactly, IndexList stays unset and
-                        // NumberWithinGroup keeps its initial value of zero.
+                        // A quantity not yet on the reach gets a single-column item. A chainage
+                        // that no grid point matches exactly is rejected.
                         if (existingItem == null) // New data item
                         {
                             for (int i = 0; i < resultReachDataSet.GridPoints.Count; i++)
@@ -260,6 +260,10 @@ namespace LANNOLOR.Services.Provider.MIKE
                                     break;
                                 }
                             }
+                            if (dataItem.IndexList == null)
+                                throw new Exception(string.Format(
+                                    "Gridpoint with chainage {0} not found in reach {1} when adding dataitem {2}",
+                                    timeSeriesId.Chainage, timeSeriesId.ObjId, timeSeriesId.Quantity));
                             resultReachDataSet.DataItems.Add(dataItem);
                         }
                         else
@@ -308,7 +312,8 @@ namespace LANNOLOR.Services.Provider.MIKE
                             {
                                 for (int i = 0; i < resultData.TimesList.Count; i++)
                                 {
-                                    newTimeData.Add();
+                                    if (newTimeData.NumberOfTimeSteps <= i)
+                                        newTimeData.Add();
                                     if (i < existingItem.NumberOfTimeSteps)
                                         newTimeData.SetValue(i, h, existingItem.TimeData.GetValue(i, h));
                                 }
@@ -380,6 +385,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                         newCatchment.DataItems.Add(dataItem);
                         dataItem.NumberWithinGroup = resultData.Catchments.Count;
                         resultData.Catchments.Add(newCatchment);
+                        _resultCatchmentDataSetCache[_filePath][timeSeriesId.ObjId] = newCatchment;
                     }
                     break;
             }
@@ -570,9 +576,8 @@ namespace LANNOLOR.Services.Provider.MIKE
 
                 case Res1DNetElementType.Node:
                     var resultNodeDataSet = _GetRes1DNodeDataSet(_filePath, timeSeriesId.ObjId);
-                    // A missing node gives a null data set here, and the loop then throws a
-                    // NullReferenceException. The reach and catchment branches behave the same
-                    // way.
+                    // A missing node, reach or catchment removes nothing.
+                    if (resultNodeDataSet == null) break;
                     foreach (var item in resultNodeDataSet.DataItems)
                     {
                         if (item.Quantity.Equals(timeSeriesId.Quantity))
@@ -593,6 +598,7 @@ namespace LANNOLOR.Services.Provider.MIKE
                 case Res1DNetElementType.Valve:
                 case Res1DNetElementType.Orifice:
                     var resultReachDataSet = _GetRes1DReachDataSet(_filePath, timeSeriesId.Type, timeSeriesId.ObjId);
+                    if (resultReachDataSet == null) return;
                     int dataItemIndex = -1;
                     for (int i=0; i < resultReachDataSet.DataItems.Count; i++)
                     {
@@ -676,6 +682,7 @@ namespace LANNOLOR.Services.Provider.MIKE
 
                 case Res1DNetElementType.Catchment:
                     var resultCatchmentDataSet = _GetRes1DCatchmentDataSet(_filePath, timeSeriesId.ObjId);
+                    if (resultCatchmentDataSet == null) break;
                     foreach (var item in resultCatchmentDataSet.DataItems)
                     {
                         if (item.Quantity.Equals(timeSeriesId.Quantity))
@@ -1472,6 +1479,7 @@ namespace LANNOLOR.Services.Provider.MIKE
             // An external cache passed to the constructor is cleared here as well.
             _resultDataCache.Clear();
             _derivedResults = null;
+            _resultDataStatistics.Clear();
 
             // Must run before Save so that item counts and links reflect the items added or
             // removed.

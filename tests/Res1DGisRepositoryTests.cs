@@ -81,6 +81,20 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal("WaterLevel", derivedFrom[1].Single().ToString());
         }
 
+        [Fact]
+        public void AddDerivedResults_BeforeLoadAndOnSharedCache()
+        {
+            var repo = new Res1DGisRepository(Res1DData.Network + ";-derived");
+            repo.AddDerivedResults();
+            Assert.Contains("Depth", Ids(repo.Get("Node", true).Single().Features[0]));
+
+            var cache = new Dictionary<string, LANNOLOR.Mike1D.ResultDataAccess.ResultData>();
+            new Res1DGisRepository(Res1DData.Network, cache).GetAll();
+            var shared = new Res1DGisRepository(Res1DData.Network + ";-derived", cache);
+            shared.AddDerivedResults();
+            Assert.Contains("Flood", Ids(shared.Get("Node", true).Single().Features[0]));
+        }
+
         [Theory]
         [InlineData("network.res1d", "Node", true)]
         [InlineData("network.res1d", "Link", true)]
@@ -140,6 +154,14 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal("old mill/my net.res1d;Node", id);
             Assert.Equal("N1", spaced.Get(id, true).Single().Features.Single().AttributeValues["ID"]);
             Assert.True(spaced.Contains(id));
+        }
+
+        [Fact]
+        public void RelativeRoot_ListsAndGets()
+        {
+            var repo = new Res1DGroupedGisRepository(Path.GetRelativePath(Environment.CurrentDirectory, Res1DData.Root));
+            Assert.Equal(new[] { "a/x.res1d;Node", "b/y.res1d;Catchment" }, repo.GetFullNames().OrderBy(s => s));
+            Assert.Equal("N1", repo.Get("a/x.res1d;Node", true).Single().Features.Single().AttributeValues["ID"]);
         }
 
         [Fact]

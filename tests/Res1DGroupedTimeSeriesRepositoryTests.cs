@@ -44,6 +44,14 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         [Fact]
+        public void RelativeRoot_ListsAndGets()
+        {
+            var repo = new Res1DGroupedTimeSeriesRepository(Path.GetRelativePath(Environment.CurrentDirectory, Res1DData.Root));
+            Assert.Equal(new[] { X, Y }, repo.GetIds().OrderBy(s => s));
+            Res1DData.AssertValues(repo.Get(X).Single().Data, 2, 3);
+        }
+
+        [Fact]
         public void Extension_SelectsFiles()
         {
             Assert.Equal(new[] { "z.res11;RunOff;eumIDischarge;eumUm3PerSec;Catchment;K1" },
@@ -63,6 +71,7 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Throws<ArgumentException>(() => repo.GetByGroup(".."));
             Assert.Throws<ArgumentException>(() => repo.GetFullNames(Res1DData.Dir));
             Assert.StartsWith("Could not parse time series id string", Assert.Throws<ArgumentException>(() => repo.GetValues("a/x.res1d;WaterLevel;eumIWaterLevel;eumUmeter;Link;P1")).Message);
+            Assert.False(repo.Contains("a/x.res1d;Discharge;eumIDischarge;eumUm3PerSec;Weir;W1;")); // a weir id without chainage parses
             Assert.Throws<NotImplementedException>(() => repo.SetValues(X, new TimeSeriesData<double>()));
         }
     }

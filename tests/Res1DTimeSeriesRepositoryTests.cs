@@ -120,6 +120,13 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.StartsWith("Could not parse time series id string", ex.Message);
         }
 
+        [Fact]
+        public void StructureIdWithoutChainage_ParsesBack()
+        {
+            var name = new Res1DTimeSeriesId("Discharge", LANNOLOR.Generic.MikeZero.eumItem.eumIDischarge, LANNOLOR.Generic.MikeZero.eumUnit.eumUm3PerSec, Res1DNetElementType.Weir, "W1").Name;
+            Assert.Equal(name, Res1DTimeSeriesId.Parse(name).Name);
+        }
+
         [Theory]
         [InlineData(";-filter:Q(1, eumIWaterLevel)", Res1DData.WlMH1 + "|WaterLevel;eumIWaterLevel;eumUmeter;Node;B1|" + Res1DData.WlP1 + "0|" + Res1DData.WlP1 + "100")]
         [InlineData(";-filter:NID(MH1)", Res1DData.WlMH1)]
@@ -167,6 +174,21 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Res1DData.AssertValues(Repo(";-derived:Flood,Depth,Filling").GetValues(id).Single(), v0, v1, v2);
         }
 
+        [Fact]
+        public void Derived_NaNCriticalLevelAndPlainEndNode()
+        {
+            var file = Res1DData.Copy();
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"criticalLevel\": 9.5", "\"criticalLevel\": \"NaN\""));
+            // MH1 without a critical level: its ground level (10) is used, as on the node
+            Res1DData.AssertValues(new Res1DTimeSeriesRepository(file + ";-derived").GetValues("Water minus Critical Level;eumIWaterLevel;eumUmeter;Link;P1;0").Single(), -2.5, -1.8, -2.1);
+
+            // MH1 a plain node without levels: the pipe gets no filling, and the file still loads
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"type\": \"Manhole\"", "\"type\": \"Node\""));
+            var repo = new Res1DTimeSeriesRepository(file + ";-derived:Filling");
+            Res1DData.AssertValues(repo.GetValues(Res1DData.WlMH1).Single(), 7.5, 8.2, 7.9);
+            Assert.DoesNotContain(repo.GetIds(), id => id.StartsWith("Filling"));
+        }
+
         [Theory]
         [InlineData("")]
         [InlineData("{0};-filter:I(x)")]
@@ -199,7 +221,49 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Throws<Exception>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series(Res1DData.WlMH1, 1, 2, 3)));
             var ex = Assert.Throws<Exception>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series(Res1DData.WlP1 + "70", 1, 2, 3)));
             Assert.StartsWith("Gridpoint with chainage 70 not found in reach P1", ex.Message);
+            ex = Assert.Throws<Exception>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series("Depth;eumIWaterDepth;eumUmeter;Link;P1;70", 1, 2, 3)));
+            Assert.StartsWith("Gridpoint with chainage 70 not found in reach P1", ex.Message); // a new quantity too
             Assert.Throws<NotImplementedException>(() => new Res1DTimeSeriesRepository(file).Add(Res1DData.Series(Res1DData.WlP1.Replace("P1", "P9") + "0", 1, 2, 3)));
+        }
+
+        [Fact]
+        public void Add_TwoQuantitiesToOneNewNodeAndCatchment_MakeOneElementEach()
+        {
+            var file = Res1DData.Copy();
+            new Res1DTimeSeriesRepository(file).Add(new[]
+            {
+                Res1DData.Series("WaterLevel;eumIWaterLevel;eumUmeter;Node;N9", 1, 2, 3),
+                Res1DData.Series("Depth;eumIWaterDepth;eumUmeter;Node;N9", 4, 5, 6),
+                Res1DData.Series("RunOff;eumIDischarge;eumUm3PerSec;Catchment;C9", 7, 8, 9),
+                Res1DData.Series("Rain;eumIDischarge;eumUm3PerSec;Catchment;C9", 0, 1, 0),
+            });
+
+            var repo = new Res1DTimeSeriesRepository(file);
+            Res1DData.AssertValues(repo.GetValues("Depth;eumIWaterDepth;eumUmeter;Node;N9").Single(), 4, 5, 6);
+            Res1DData.AssertValues(repo.GetValues("Rain;eumIDischarge;eumUm3PerSec;Catchment;C9").Single(), 0, 1, 0);
+        }
+
+        [Fact]
+        public void Statistics_AfterUpdate_HoldTheNewValuesOnly()
+        {
+            var repo = new Res1DTimeSeriesRepository(Res1DData.Copy());
+            Assert.Equal(23.6, repo.ResultDataStatistics[Res1DData.WlMH1].Sum, 5);
+            repo.Update(Res1DData.Series(Res1DData.WlMH1, 9.1, 9.2, 9.3));
+            var stat = repo.ResultDataStatistics[Res1DData.WlMH1];
+            Assert.Equal(27.6, stat.Sum, 4);
+            Assert.Equal(9.1, stat.Min, 5);
+        }
+
+        [Fact]
+        public void Add_SecondChainage_MergedItemHasOneStepPerTime()
+        {
+            var file = Res1DData.Copy();
+            var cache = new Dictionary<string, LANNOLOR.Mike1D.ResultDataAccess.ResultData>();
+            var repo = new Res1DTimeSeriesRepository(file, cache);
+            repo.GetValues(Res1DData.WlP1 + "0");
+            var data = cache[file]; // the loaded data the repository shares
+            repo.Add(Res1DData.Series(Res1DData.WlP1 + "50", 7.2, 7.9, 7.6));
+            Assert.Equal(3, data.Reaches[0].DataItems.Single(i => i.Quantity.Id == "WaterLevel").NumberOfTimeSteps);
         }
 
         [Fact]
