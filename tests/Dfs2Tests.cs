@@ -196,7 +196,7 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
             Assert.Equal(Red, map.GetPixel(20, 180).ToArgb()); // cell (0,0) = 10
         }
 
-        private static string TempCopy(string path)
+        internal static string TempCopy(string path)
         {
             string copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, Path.GetFileName(path));
             File.Copy(path, copy);
@@ -204,7 +204,7 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         }
 
         // Throws IOException while any handle on the file is still open.
-        private static void AssertReleased(string path)
+        internal static void AssertReleased(string path)
         {
             new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
         }

@@ -57,10 +57,9 @@ namespace LANNOLOR.Services.Provider.MIKE.Tests
         {
             foreach (Action<DfsuTimeSeriesRepository> call in new Action<DfsuTimeSeriesRepository>[] { r => r.Get(id), r => r.GetValues(id), r => r.GetDateTimes(id) })
             {
-                string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "mesh.dfsu");
-                File.Copy(FileU, file);
+                string file = Dfs2Tests.TempCopy(FileU);
                 call(new DfsuTimeSeriesRepository(file));
-                new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None).Dispose(); // throws while a handle is open
+                Dfs2Tests.AssertReleased(file);
             }
         }
 
